@@ -246,8 +246,7 @@ public sealed class FixEngine
             return new FixResult(false, "The undo record could not be saved, so the change was reverted: " + e.Message);
         }
         return new FixResult(true,
-            "\"" + c.Title + "\" no longer runs. It still exists in Task Scheduler, so choosing Restore " +
-            "on the start-up item will put it back.", rec.Id);
+            "\"" + c.Target + "\" no longer runs. It still exists in Task Scheduler; Undo turns it back on.", rec.Id);
     }
 
     private FixResult ResetProxy(FixCandidate c)
@@ -399,7 +398,7 @@ public sealed class SystemStartupSwitch : IStartupSwitch
         // Only the two per-user locations are accepted; any other or unparseable location yields
         // null, which the callers report as not found.
         if (!Enum.TryParse<StartupLocation>(location, out var loc)
-            || loc is not (StartupLocation.UserRun or StartupLocation.UserStartupFolder))
+            || loc is not (StartupLocation.RunHkcu or StartupLocation.StartupFolderUser))
         { return null; }
         // The inventory is read fresh on every call so a removed or renamed entry is detected
         // rather than acted on from stale data.

@@ -55,7 +55,7 @@ public static class FixPlanner
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // Info-level findings never produce a candidate. The sort runs on severity alone, so
         // findings of equal severity keep their report order.
-        foreach (var finding in report.Findings.Where(f => f.Severity >= Severity.Warning).OrderByDescending(f => f.Severity))
+        foreach (var finding in report.Findings.Where(f => f.Severity >= Severity.Low).OrderByDescending(f => f.Severity))
         {
             switch (finding.RuleId)
             {
@@ -139,10 +139,10 @@ public static class FixPlanner
                     }
                     break;
             }
-            // Quarantine is offered only from Danger upward and for every rule, including rules
+            // Quarantine is offered only from High upward and for every rule, including rules
             // with no switch case. It runs after the rule's own candidates, so for the same
             // finding those come first in the list.
-            if (finding.Severity >= Severity.Danger)
+            if (finding.Severity >= Severity.High)
                 foreach (var file in FindingLinks.FilesOf(finding, inputs))
                     Emit(QuarantineFor(file, finding.RuleId), list, seen);
         }

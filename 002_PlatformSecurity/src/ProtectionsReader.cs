@@ -26,7 +26,7 @@ public static class ProtectionsReader
             // this is the same HasValue-or-unknown rule every other field here already follows.
             List<FirewallProfileState> profiles = [];
             profiles.AddRange(security.FirewallProfiles
-                .Select(f => new FirewallProfileState(f.Name, f.Enabled)));
+                .Select(f => new FirewallProfileState(f.Profile, f.Enabled)));
             firewall = new ReadOnlyCollection<FirewallProfileState>(profiles);
         }
 

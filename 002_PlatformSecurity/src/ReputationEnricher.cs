@@ -125,7 +125,7 @@ public sealed class ReputationEnricher
         upgraded = upgraded with
         {
           Severity = finding.Severity < Severity.High ? Severity.High : finding.Severity,
-          Certainty = finding.Certainty == Certainty.Possible ? Certainty.Likely : finding.Certainty,
+          Certainty = finding.Certainty == Certainty.Hypothesis ? Certainty.Likely : finding.Certainty,
           Explanation = $"{finding.Explanation} An online lookup of this file's SHA-256 ({provider}) reports it as known malicious, which raises this finding to High, Likely. Scan the file with Microsoft Defender."
         };
       }

@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using Platform.Core.Inventory;
 using Platform.Core.Monitoring;
-using Platform.Core.Subjects;
 using Platform.Windows;
 
 namespace Platform.Security;

@@ -28,7 +28,7 @@ public sealed record ThreatReport(DateTimeOffset At, IReadOnlyList<CheckResult> 
       if (Findings.Any(f => f.Severity >= Severity.High)) return ThreatVerdict.AtRisk;
       // A report with no THR-001 result at all counts the same as one whose check was blocked or
       // unavailable.
-      if (path is null || path.Outcome is CheckOutcome.Blocked or CheckOutcome.Unavailable) return ThreatVerdict.Unknown;
+      if (path is null || path.Outcome is CheckOutcome.NotRun or CheckOutcome.Failed) return ThreatVerdict.Unknown;
       // Only Low or Medium findings lead to Review. A finding of any other severity below High
       // still leaves the report Protected.
       if (!Findings.Any(f => f.Severity is Severity.Low or Severity.Medium)) return ThreatVerdict.Protected;
@@ -47,5 +47,5 @@ public sealed record ThreatReport(DateTimeOffset At, IReadOnlyList<CheckResult> 
 
   /// <summary>How many checks produced evidence, after subtracting the ones that could not run.
   /// Shown alongside <see cref="Headline"/> so the denominator is never hidden.</summary>
-  public int ChecksRan => Checks.Count(c => c.Outcome is CheckOutcome.Passed or CheckOutcome.Found);
+  public int ChecksRan => Checks.Count(c => c.Outcome is CheckOutcome.Pass or CheckOutcome.Finding);
 }

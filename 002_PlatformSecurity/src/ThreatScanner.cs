@@ -1,6 +1,5 @@
 using Platform.Core.Inventory;
 using Platform.Core.Monitoring;
-using Platform.Core.Subjects;
 using Platform.Windows;
 
 namespace Platform.Security;
@@ -31,7 +30,7 @@ public sealed class ReputationLookup(ReputationEnricher enricher, ReputationProv
     internal string? ApiKey { get; } = apiKey;
 
     /// <summary>Calls the configured reputation provider with this client's key.</summary>
-    public Task<ReputationResult> LookUpFileAsync(string path, CancellationToken ct) =>
+    public Task<ReputationResult?> LookUpFileAsync(string path, CancellationToken ct) =>
         Enricher.LookUpFileAsync(path, Provider, ApiKey, ct);
 
     /// <inheritdoc />

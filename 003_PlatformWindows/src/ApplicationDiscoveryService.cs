@@ -69,17 +69,17 @@ public sealed class ApplicationDiscoveryService
 			// Compared ignoring case because Uninstall key names are checked against product codes
 			// that Msi upper-cases.
 			var registered = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-			ReadArp(RegistryHive.LocalMachine, RegistryView.Registry64, AppSource.Hklm64, includeSystemComponents,
+			ReadArp(RegistryHive.LocalMachine, RegistryView.Registry64, AppSource.ArpMachine64, includeSystemComponents,
 				apps, registered, errors);
 			// On a 32-bit OS there is no separate 32-bit view, and this pass would only read the
 			// same keys again.
 			if (Environment.Is64BitOperatingSystem)
 			{
-				ReadArp(RegistryHive.LocalMachine, RegistryView.Registry32, AppSource.Hklm32, includeSystemComponents,
+				ReadArp(RegistryHive.LocalMachine, RegistryView.Registry32, AppSource.ArpMachine32, includeSystemComponents,
 					apps, registered, errors);
 			}
 
-			ReadArp(RegistryHive.CurrentUser, RegistryView.Registry64, AppSource.HkcuUser, includeSystemComponents,
+			ReadArp(RegistryHive.CurrentUser, RegistryView.Registry64, AppSource.ArpUser, includeSystemComponents,
 				apps, registered, errors);
 			ct.ThrowIfCancellationRequested();
 
@@ -232,8 +232,8 @@ public sealed class ApplicationDiscoveryService
 			return new InstalledApp("Store:" + p.Id.FullName, name, SafePublisher(p),
 				$"{version.Major}.{version.Minor}.{version.Build}.{version.Revision}",
 				p.InstalledDate.Year <= 1601 ? null : DateOnly.FromDateTime(p.InstalledDate.LocalDateTime),
-				location, SizeKilobytes: null, AppSource.Store, DisplayIcon: null, UninstallString: null,
-				ProductCode: null, IsSystemComponent: isSystem, PackageFullName: p.Id.FullName, null,
+				location, EstimatedSizeBytes: null, AppSource.Store, UninstallString: null, QuietUninstallString: null,
+				MsiProductCode: null, IsSystemComponent: isSystem, PackageFullName: p.Id.FullName, null,
 				FirstAumid(p), null);
 		}
 		catch (COMException)

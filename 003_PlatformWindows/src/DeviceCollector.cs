@@ -23,7 +23,7 @@ public sealed class DeviceCollector
                 "SELECT Name, PNPClass, ConfigManagerErrorCode FROM Win32_PnPEntity WHERE ConfigManagerErrorCode <> 0",
                 o => problems.Add(new DeviceProblem(
                     Name: Wmi.Str(o, "Name") ?? "Unknown device",
-                    PnpClass: Wmi.Str(o, "PNPClass") ?? "",
+                    DeviceClass: Wmi.Str(o, "PNPClass") ?? "",
                     ErrorCode: (int)Wmi.U64(o, "ConfigManagerErrorCode"))),
                 gaps);
 

@@ -15,6 +15,9 @@ public enum EndOutcome
     Failed = 5,
 }
 
+/// <summary>What an end request did; EndedPids lists only the processes that were ended.</summary>
+public sealed record EndResult(EndOutcome Outcome, string Message, IReadOnlyList<int> EndedPids);
+
 /// <summary>
 /// Values are fixed; StartupRefs maps every location it does not name to the all-users startup
 /// folder.

@@ -54,13 +54,13 @@ public sealed class EventLogCollector
 
                 // Each count stops at MaxEvents, so a value of 5000 means "at least 5000".
                 return Collected<EventStats>.Ok(new EventStats(
-                    UnexpectedShutdowns: unexpected,
-                    KernelCrashes: kernelCrashes,
-                    DiskErrors: diskTotal,
-                    ServiceFailures: serviceFailures,
-                    AppCrashes: crashes,
-                    GeneratedAt: DateTimeOffset.Now,
-                    DiskErrorSources: diskGroups));
+                    UnexpectedShutdowns14d: unexpected,
+                    BugChecks14d: kernelCrashes,
+                    DiskErrors14d: diskTotal,
+                    ServiceCrashes7d: serviceFailures,
+                    AppCrashes7d: crashes,
+                    CollectedAt: DateTimeOffset.Now,
+                    DiskErrorGroups: diskGroups));
             }
             catch (Exception ex) when (ex is EventLogException or UnauthorizedAccessException)
             {

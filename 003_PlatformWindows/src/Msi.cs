@@ -58,8 +58,8 @@ internal static class Msi
 
 			found.Add(new InstalledApp("Msi:" + guid, name, Info(guid, "Publisher"), Info(guid, "VersionString"),
 				AppRecordParser.ParseInstallDate(Info(guid, "InstallDate")), Info(guid, "InstallLocation"),
-				SizeKilobytes: null, AppSource.Msi, DisplayIcon: null, UninstallString: null,
-				ProductCode: guid, IsSystemComponent: false, PackageFullName: null, null, null, null));
+				EstimatedSizeBytes: null, AppSource.MsiHidden, UninstallString: null, QuietUninstallString: null,
+				MsiProductCode: guid, IsSystemComponent: false, PackageFullName: null, null, null, null));
 		}
 
 		return found;

@@ -112,6 +112,13 @@ public static partial class StartMenu
 			}
 		}
 
+		/// <summary>The shell's ShellLink object (CLSID_ShellLink); created through COM, it answers
+		/// both interfaces below.</summary>
+		[ComImport, Guid("00021401-0000-0000-C000-000000000046")]
+		private class CShellLink
+		{
+		}
+
 		/// <summary>IPersistFile up to Load — what opens the shortcut file before
 		/// <c>IShellLinkW::GetPath</c> can read its stored path.</summary>
 		[ComImport, InterfaceType(ComInterfaceType.InterfaceIsIUnknown), Guid("0000010B-0000-0000-C000-000000000046")]

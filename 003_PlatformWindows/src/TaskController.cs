@@ -51,7 +51,7 @@ namespace Platform.Windows
                     protectedView = true;
                 }
             }
-            catch (ArgumentException) { return new ProcessIdentity(pid, name, path, SignatureInfo.NotChecked, -1, false, exited: true); }
+            catch (ArgumentException) { return new ProcessIdentity(pid, name, path, SignatureInfo.NotChecked, -1, false, false, Exited: true); }
             catch (Exception e) when (e is InvalidOperationException or System.ComponentModel.Win32Exception)
             {
                 protectedView = true; // access denied: visible but not endable
@@ -63,12 +63,12 @@ namespace Platform.Windows
                 : _signatures.Verify(path);
 
             return new ProcessIdentity(pid, name, path, sig, session,
-                isSelf: pid == Environment.ProcessId, isProtectedView: protectedView);
+                IsOwnProcess: pid == Environment.ProcessId, AccessDenied: protectedView);
         }
 
         // ---------- ending, with identity re-verification ----------
 
-        public async Task<EndResult> EndAsync(int pid, DateTime expectedStart, EndMode mode, CancellationToken ct)
+        public async Task<EndResult> EndAsync(int pid, DateTime expectedStart, EndMode mode, CancellationToken ct = default)
         {
             using var handle = NativeProcess.OpenProcess(NativeProcess.Access, false, pid);
             if (handle.IsInvalid)
@@ -266,7 +266,7 @@ namespace Platform.Windows
             return result;
         }
 
-        public static (string? commandLine, int? parent) Details(int pid)
+        public static (string? CommandLine, int? ParentPid) Details(int pid)
         {
             try
             {
@@ -349,7 +349,7 @@ namespace Platform.Windows
     /// <summary>Windows services and drivers, with their dependency graph.</summary>
     public sealed class ServiceReader
     {
-        public Task<IReadOnlyList<ServiceRow>> ReadAsync(CancellationToken ct) => Task.Run(() =>
+        public Task<IReadOnlyList<ServiceRow>> ReadAsync(CancellationToken ct = default) => Task.Run(() =>
         {
             // Case-insensitive keys so WMI names match ServiceController names regardless of
             // casing.

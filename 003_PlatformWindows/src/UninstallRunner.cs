@@ -35,7 +35,7 @@ public sealed class UninstallRunner
 
     // A refused plan never launches anything.
     public async Task<UninstallOutcome> RunAsync(
-        UninstallPlan plan, bool quiet, CancellationToken ct)
+        UninstallPlan plan, bool quiet, CancellationToken ct = default)
     {
         // The first flag is false on every path that launched nothing, so a caller can tell a
         // refusal from a run that ended badly.
@@ -53,7 +53,7 @@ public sealed class UninstallRunner
             // They are removed through PackageManager, the documented way,
             // by whichever user account this process belongs to — which is
             // the only one the lister could have shown.
-            if (plan.Command.Kind == UninstallKind.MsixPackage)
+            if (plan.Command.Kind == UninstallKind.StorePackage)
             {
                 // Cancelling the token stops only the wait on this call; whether Windows abandons
                 // a removal already in progress is not decided here.
@@ -158,9 +158,9 @@ public sealed class UninstallRunner
     // The post-run truth, read the same way the list reads it.
     public async Task<bool> IsGoneAsync(InstalledApp app, CancellationToken ct)
     {
-        var r = app.Source == AppSource.MsixPackage
-            ? await _discovery.DiscoverStoreAsync(refresh: true, ct)
-            : await _discovery.DiscoverDesktopAsync(refresh: true, ct);
+        var r = app.Source == AppSource.Store
+            ? await _discovery.DiscoverStoreAsync(includeSystemComponents: true, ct)
+            : await _discovery.DiscoverDesktopAsync(includeSystemComponents: true, ct);
 
         // A match on key alone, ignoring case, is enough to count the app as still installed; an
         // empty list means gone.
@@ -174,7 +174,7 @@ public sealed class UninstallRunner
         ResolveStart(UninstallPlan plan, bool quiet, Func<string, bool> fileExists)
     {
         var arguments = Platform.Core.Software.UninstallPlanner.Arguments(plan, quiet);
-        if (plan.Command.Kind == UninstallKind.WindowsInstaller)
+        if (plan.Command.Kind == UninstallKind.Msi)
         {
             var msiexec = Path.Combine(Environment.SystemDirectory, "msiexec.exe");
             if (!fileExists(msiexec))

@@ -31,7 +31,7 @@ public sealed class UpdateDiagnostics
                     Finding.Create($"WU-{service}", Area.TroubleshootingPacks, Severity.High, Certainty.Confirmed,
                         $"{display} is disabled",
                         "Windows Update cannot work while this service is disabled. Something (a tweak tool or policy) turned it off.",
-                        new Evidence(EvidenceKind.RegistryValue, $@"HKLM\SYSTEM\CurrentControlSet\Services\{service}\Start", "4 (Disabled)", now),
+                        new Evidence(EvidenceKind.Registry, $@"HKLM\SYSTEM\CurrentControlSet\Services\{service}\Start", "4 (Disabled)", now),
                         "OPEN_WINDOWS_UPDATE"),
                 })
                 : start == null
@@ -49,7 +49,7 @@ public sealed class UpdateDiagnostics
                     Finding.Create("WU-POLICY", Area.TroubleshootingPacks, Severity.Medium, Certainty.Confirmed,
                         "Automatic updates are turned off by policy",
                         "A group policy or registry tweak sets NoAutoUpdate. On a managed PC this may be intended by IT.",
-                        new Evidence(EvidenceKind.RegistryValue, @"HKLM\SOFTWARE\Policies\Microsoft\Windows\WindowsUpdate\AU\NoAutoUpdate", "1", now)),
+                        new Evidence(EvidenceKind.Registry, @"HKLM\SOFTWARE\Policies\Microsoft\Windows\WindowsUpdate\AU\NoAutoUpdate", "1", now)),
                 })
                 : CheckResult.Pass("WU-POLICY", Area.TroubleshootingPacks, "Update policy"));
         }

@@ -121,10 +121,10 @@ public static class ReportGenerator
                 sb.Append("</div>");
             }
 
-            // Only AccessDenied and Failed are listed here. Other outcomes, such as checks that
+            // Only NotRun and Failed are listed here. Other outcomes, such as checks that
             // did not apply, are left out so the table shows just checks that should have run but
             // did not.
-            var skipped = h.Checks.Where(c => c.Outcome is CheckOutcome.AccessDenied or CheckOutcome.Failed).ToList();
+            var skipped = h.Checks.Where(c => c.Outcome is CheckOutcome.NotRun or CheckOutcome.Failed).ToList();
             if (skipped.Count > 0)
             {
                 sb.Append("<h2>Checks that did not run</h2><table><tr><th>Check</th><th>Result</th><th>Reason</th></tr>");

@@ -81,7 +81,9 @@ public sealed class UninstallerStore
         cmd.Parameters.AddWithValue("$k", r.AppKey);
         cmd.Parameters.AddWithValue("$n", r.AppName);
         cmd.Parameters.AddWithValue("$m", r.Mode.ToString());
-        cmd.Parameters.AddWithValue("$t", r.At.ToString("O"));
+        // Receipts are stamped in local time; stored as UTC so text order stays time order when
+        // the offset changes (daylight saving).
+        cmd.Parameters.AddWithValue("$t", r.At.ToUniversalTime().ToString("O"));
         // A null VerifiedGone counts as verified; only an explicit false stores 0.
         cmd.Parameters.AddWithValue("$v", r.VerifiedGone != false ? 1 : 0);
         cmd.Parameters.AddWithValue("$j", JsonSerializer.Serialize(r, Json.Options));

@@ -1,3 +1,4 @@
+using System.IO;
 using Platform.Core.Diagnostics;
 using Platform.Core.Software;
 
@@ -201,8 +202,8 @@ public sealed record ThreatCheckRow(CheckResult Check)
     /// </summary>
     public string OutcomeText => Check.Outcome switch
     {
-        CheckOutcome.Passed => "Passed",
-        CheckOutcome.Findings => Check.Findings.Count == 1 ? "1 finding" : $"{Check.Findings.Count} findings",
+        CheckOutcome.Pass => "Passed",
+        CheckOutcome.Finding => Check.Findings.Count == 1 ? "1 finding" : $"{Check.Findings.Count} findings",
         CheckOutcome.NotApplicable => "Not applicable",
         CheckOutcome.NotRun => "Did not run",
         _ => "Failed",

@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.IO;
 
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -152,7 +153,7 @@ public sealed partial class ThreatCheckViewModel : ObservableObject
     private string _status = "Not run yet. The check is read-only: it changes nothing and removes nothing.";
 
     [ObservableProperty]
-    private AreaStatus _verdictStatus = AreaStatus.NotRun;
+    private AreaStatus _verdictStatus = AreaStatus.InsufficientData;
 
     [ObservableProperty]
     private string? _headline;
@@ -179,14 +180,14 @@ public sealed partial class ThreatCheckViewModel : ObservableObject
     /// <summary>
     /// Counts warnings and everything more severe; with no result yet the count is 0.
     /// </summary>
-    public int SeriousCount => LastResult?.Report.Findings.Count(f => f.Severity >= Severity.Warning) ?? 0;
+    public int SeriousCount => LastResult?.Report.Findings.Count(f => f.Severity >= Severity.Low) ?? 0;
 
     public static AreaStatus StatusOf(ThreatReport r) => r.Verdict switch
     {
-        ThreatVerdict.NoneFound => AreaStatus.Ok,
-        ThreatVerdict.Inconclusive => AreaStatus.NeedsAttention,
-        ThreatVerdict.NeedsReview => r.Findings.Any(f => f.Severity == Severity.Critical) ? AreaStatus.Critical : AreaStatus.Warning,
-        _ => AreaStatus.NotRun
+        ThreatVerdict.Protected => AreaStatus.NoIssuesFound,
+        ThreatVerdict.Unknown => AreaStatus.NeedsAttention,
+        ThreatVerdict.Review or ThreatVerdict.AtRisk => r.Findings.Any(f => f.Severity == Severity.Critical) ? AreaStatus.Critical : AreaStatus.MinorIssues,
+        _ => AreaStatus.InsufficientData
     };
 
     private bool CanRun() => !IsRunning;
@@ -478,16 +479,16 @@ public sealed partial class ThreatCheckViewModel : ObservableObject
             _host.Audit("DefenderScanFinished", new { module = "argus.security", kind = kind.ToString(), outcome = result.Outcome.ToString() });
             ScanStatus = result.Outcome switch
             {
-                DefenderScanOutcome.NoThreats => label + ": no threats found by Microsoft Defender.",
-                DefenderScanOutcome.ThreatsDealtWith => label + ": Microsoft Defender found threats and dealt with them in its usual way. See Protection history.",
+                DefenderScanOutcome.Clean => label + ": no threats found by Microsoft Defender.",
+                DefenderScanOutcome.ThreatsFound => label + ": Microsoft Defender found threats and dealt with them in its usual way. See Protection history.",
                 DefenderScanOutcome.Cancelled => label + " cancelled.",
-                DefenderScanOutcome.CouldNotStart => label + " could not start.",
+                DefenderScanOutcome.Unavailable => label + " could not start.",
                 _ => label + ": the scan gave no verdict.",
             };
             ScanResult = result.Detail;
 
             // After a finished scan, Windows Security's own history shows what is still active.
-            if (result.Outcome is DefenderScanOutcome.NoThreats or DefenderScanOutcome.ThreatsDealtWith)
+            if (result.Outcome is DefenderScanOutcome.Clean or DefenderScanOutcome.ThreatsFound)
             {
                 // History is read again only for scans that finished with a verdict; cancelled
                 // scans and scans that could not start leave the previous history and detail text
@@ -641,7 +642,7 @@ public sealed partial class ThreatCheckViewModel : ObservableObject
             ScanStatus = found.Verdict switch
             {
                 ReputationVerdict.KnownMalicious => "Known malicious according to the lookup. Scan the file with Microsoft Defender.",
-                ReputationVerdict.Unknown => "The lookup gave no answer.",
+                ReputationVerdict.Failed => "The lookup gave no answer.",
                 _ => "No malware report found by the lookup. That does not prove the file is safe.",
             };
             ScanResult = found.Summary + $"\nSHA-256: {found.Sha256}\nOnly this hash was sent.";
@@ -707,8 +708,8 @@ public sealed partial class ThreatCheckViewModel : ObservableObject
             _host.Audit("DefenderPathScanFinished", new { module = "argus.security", outcome = result.Outcome.ToString() });
             ScanStatus = result.Outcome switch
             {
-                DefenderScanOutcome.NoThreats => name + ": no threats found by Microsoft Defender.",
-                DefenderScanOutcome.ThreatsDealtWith => name + ": Microsoft Defender found threats. Nothing was removed.",
+                DefenderScanOutcome.Clean => name + ": no threats found by Microsoft Defender.",
+                DefenderScanOutcome.ThreatsFound => name + ": Microsoft Defender found threats. Nothing was removed.",
                 DefenderScanOutcome.Cancelled => "Scan cancelled.",
                 _ => name + ": the scan gave no verdict.",
             };
@@ -904,7 +905,7 @@ public sealed partial class ThreatCheckViewModel : ObservableObject
     public static string FixConfirmation(FixCandidate c) =>
         c.Title + "\n\n" +
         c.Preview + "\n\n" +
-        (c.Kind is FixKind.QuarantineRestore or FixKind.AllowThreat
+        (c.Kind is FixKind.RestoreFromQuarantine or FixKind.QuarantineFile
             ? "Argus cannot undo this itself; the text above says how."
             : "The old value is saved first, so you can undo it from this tab.") +
         "\n\nApply this fix?";

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Platform.Core.Diagnostics;
-using Platform.Security.Services;
 
 namespace Platform.Security.Ui;
 

@@ -69,10 +69,10 @@ public sealed class StatusToBrush : IValueConverter
         // Unlike severity, Healthy has its own OkBrush; any other status uses LowBrush.
         string key = value is AreaStatus s ? s switch
         {
-            AreaStatus.Unhealthy => "CriticalBrush",
-            AreaStatus.Degraded => "HighBrush",
-            AreaStatus.Warning => "MediumBrush",
-            AreaStatus.Healthy => "OkBrush",
+            AreaStatus.Critical => "CriticalBrush",
+            AreaStatus.NeedsAttention => "HighBrush",
+            AreaStatus.MinorIssues => "MediumBrush",
+            AreaStatus.NoIssuesFound => "OkBrush",
             _ => "LowBrush"
         } : "LowBrush";
         return app.FindResource(key);

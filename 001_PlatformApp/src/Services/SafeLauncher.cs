@@ -85,7 +85,7 @@ public static class SafeLauncher
     {
         switch (target.Kind)
         {
-            case LaunchKind.Packaged:
+            case LaunchKind.StoreApp:
                 // An AppUserModelID, not a path — quote-free and shell-parsed, so anything unusual is a bug
                 // in the caller, not a thing to escape around.
                 var id = target.Target;

@@ -87,7 +87,7 @@ public sealed partial class DiskViewModel : PageViewModel
             var hist = _history.VolumeHistory(system.RootPath, 90);
             if (hist.Count >= 2)
             {
-                var deltaBytes = hist[^1].FreeBytes - hist[0].FreeBytes;
+                var deltaBytes = hist[^1].Free - hist[0].Free;
                 var sign = deltaBytes >= 0 ? "+" : "−";
                 Growth = $"System drive free space changed by {sign}{Format.Bytes(Math.Abs(deltaBytes))} between {hist[0].At.LocalDateTime:d} and {hist[^1].At.LocalDateTime:d} ({hist.Count} samples).";
             }
@@ -274,7 +274,7 @@ public sealed partial class DiskViewModel : PageViewModel
     {
         CleanupClass.SafeTemporary => "Safe temporary",
         CleanupClass.ApplicationCache => "Application cache",
-        CleanupClass.ReviewManually => "Review yourself",
+        CleanupClass.UserReview => "Review yourself",
         CleanupClass.ProtectedSystem => "Protected system",
         _ => "Unknown",
     };

@@ -193,9 +193,9 @@ public sealed partial class DoctorViewModel : PageViewModel
             Findings.Add(new FindingItem(f, BuildActions(f)));
 
         NotRunChecks.Clear();
-        // Only Unavailable and PermissionDenied outcomes count as not run. Other outcomes stay off
+        // Only NotRun and Failed outcomes count as not run. Other outcomes stay off
         // this list.
-        foreach (CheckResult c in a.Checks.Where(c => c.Outcome is CheckOutcome.Unavailable or CheckOutcome.PermissionDenied))
+        foreach (CheckResult c in a.Checks.Where(c => c.Outcome is CheckOutcome.NotRun or CheckOutcome.Failed))
             NotRunChecks.Add(c);
     }
 

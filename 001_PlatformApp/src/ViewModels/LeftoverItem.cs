@@ -19,10 +19,10 @@ public sealed partial class LeftoverItem(LeftoverCandidate c) : ObservableObject
     public string Why => $"{c.Confidence} confidence · {c.Reason}";
     public string Detail => c.Detail;
     public string Route => c.RouteText;
-    public bool IsVmPending => c.Route == RemovalRoute.VmPending;
+    public bool IsVmPending => c.Route == RemovalRoute.HelperVmPending;
     /// <summary>
     /// Only these two routes can be ticked for removal; VM-pending and any other route stay
     /// unselectable.
     /// </summary>
-    public bool CanSelect => c.Route is RemovalRoute.AppUninstall or RemovalRoute.DirectDelete;
+    public bool CanSelect => c.Route is RemovalRoute.Quarantine or RemovalRoute.ExportThenDelete;
 }

@@ -211,7 +211,7 @@ public sealed partial class MonitorViewModel : PageViewModel
             }
             // Only realised rows raise change notifications here; rows scrolled out of view catch
             // up in RowRealized.
-            row.Update(p, realized: row.IsRealized);
+            row.Update(p, notify: row.IsRealized);
         }
         // Keys are copied with ToList because the dictionary is modified inside the loop.
         foreach (var dead in _rows.Keys.Where(k => !live.Contains(k)).ToList())
@@ -346,10 +346,10 @@ public sealed partial class MonitorViewModel : PageViewModel
     private Task ClosePoliteAsync() => EndAsync(EndMode.Polite);
 
     [RelayCommand(CanExecute = nameof(CanAct))]
-    private Task EndTaskAsync() => EndAsync(EndMode.ForcedSingle);
+    private Task EndTaskAsync() => EndAsync(EndMode.Force);
 
     [RelayCommand(CanExecute = nameof(CanAct))]
-    private Task EndTreeAsync() => EndAsync(EndMode.ForcedTree);
+    private Task EndTreeAsync() => EndAsync(EndMode.Tree);
 
     private async Task EndAsync(EndMode mode)
     {
@@ -362,8 +362,8 @@ public sealed partial class MonitorViewModel : PageViewModel
         if (mode != EndMode.Polite)
         {
             // Resolving child processes is pure I/O, so it stays off the UI thread.
-            var children = mode == EndMode.ForcedTree ? await Task.Run(() => TaskController.ChildPids(row.Pid)) : [];
-            var target = mode == EndMode.ForcedTree ? $"{row.Name} and {children.Count} child process(es)" : row.Name;
+            var children = mode == EndMode.Tree ? await Task.Run(() => TaskController.ChildPids(row.Pid)) : [];
+            var target = mode == EndMode.Tree ? $"{row.Name} and {children.Count} child process(es)" : row.Name;
             if (System.Windows.MessageBox.Show(
                 $"End {target} (PID {row.Pid}) now?\n\nAny unsaved work in it will be lost. This cannot be undone; you can only start the program again.\n\nTip: \"Close politely\" lets the program save first.",
                 "End task", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes) return;
@@ -380,12 +380,15 @@ public sealed partial class MonitorViewModel : PageViewModel
             // Every attempt is recorded, whatever the outcome; only an Ended outcome is stored as
             // Succeeded, all others under their own name.
             _history.RecordOperation(
-                mode == EndMode.Polite ? "CloseApp" : mode == EndMode.ForcedTree ? "EndProcessTree" : "EndTask",
+                mode == EndMode.Polite ? "CloseApp" : mode == EndMode.Tree ? "EndProcessTree" : "EndTask",
                 $"{row.Name} (PID {row.Pid})",
                 result.Outcome == EndOutcome.Ended ? "Succeeded" : result.Outcome.ToString(),
                 result.Outcome.ToString(),
-                targetKind: "ProcessEnded",
-                target: new { pid = row.Pid, name = row.Name, path = row.Path, startTime = row.StartTime, memory = row.Memory, title = row.Title },
+                exitCode: null,
+                changeKind: "ProcessEnded",
+                before: new { pid = row.Pid, name = row.Name, path = row.Path, startTime = row.StartTime, memory = row.Memory, title = row.Title },
+                after: null,
+                reversible: false,
                 detail: new { mode, endedPids = result.EndedPids, message = result.Message });
         }
         catch (Exception ex) { Status = "Could not end the task: " + ex.Message; }

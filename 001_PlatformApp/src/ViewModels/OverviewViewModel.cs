@@ -76,7 +76,7 @@ public sealed partial class OverviewViewModel : PageViewModel
     [ObservableProperty]
     private string _threatSub = "Run a threat check (read-only)";
     [ObservableProperty]
-    private AreaStatus _threatStatus = AreaStatus.Unknown;
+    private AreaStatus _threatStatus = AreaStatus.InsufficientData;
 
     public ObservableCollection<AreaItem> Areas { get; } = new();
     public ObservableCollection<FindingItem> TopFindings { get; } = new();
@@ -225,15 +225,15 @@ public sealed partial class OverviewViewModel : PageViewModel
         {
             ThreatVerdict.Protected => "Protected",
             ThreatVerdict.Review => "Review",
-            ThreatVerdict.ActionNeeded => "Action needed",
+            ThreatVerdict.AtRisk => "Action needed",
             _ => "Unknown",
         };
         ThreatStatus = r.Verdict switch
         {
-            ThreatVerdict.Protected => AreaStatus.Pass,
-            ThreatVerdict.Review => AreaStatus.Warn,
-            ThreatVerdict.ActionNeeded => AreaStatus.Fail,
-            _ => AreaStatus.Unknown,
+            ThreatVerdict.Protected => AreaStatus.NoIssuesFound,
+            ThreatVerdict.Review => AreaStatus.MinorIssues,
+            ThreatVerdict.AtRisk => AreaStatus.NeedsAttention,
+            _ => AreaStatus.InsufficientData,
         };
         // This counts findings at High or above, so Critical is included.
         var seriousCount = r.Findings.Count(f => f.Severity >= Platform.Core.Diagnostics.Severity.High);
@@ -413,7 +413,7 @@ public sealed partial class OverviewViewModel : PageViewModel
             {
                 NextActions.Add(ActionCatalog.Describe(id).Label);
             }
-            if (assessment.Overall == AreaStatus.Unknown)
+            if (assessment.Overall == AreaStatus.InsufficientData)
             {
                 NextActions.Add("Some checks could not run. See System Doctor for the reasons.");
             }
@@ -473,7 +473,7 @@ public sealed partial class OverviewViewModel : PageViewModel
                     "Results may no longer match this PC.", "Run again", RunCheckCommand));
             }
 
-            var checkedAreas = Areas.Count(x => x is { Status: >= AreaStatus.Fail and < AreaStatus.Unknown });
+            var checkedAreas = Areas.Count(x => x is { Status: >= AreaStatus.NeedsAttention and < AreaStatus.InsufficientData });
             // CriticalCount and HighCount come from Refresh, so this wording assumes Refresh has
             // already run for this assessment.
             summary.Add(CriticalCount + HighCount == 0
@@ -483,7 +483,7 @@ public sealed partial class OverviewViewModel : PageViewModel
 
         // Threat Check.
         var threat = _state.LastThreat?.Report;
-        if (threat is not null && threat.Verdict == ThreatVerdict.ActionNeeded)
+        if (threat is not null && threat.Verdict == ThreatVerdict.AtRisk)
         {
             // Sorted most severe first, so the card text leads with a critical finding when there
             // is one.

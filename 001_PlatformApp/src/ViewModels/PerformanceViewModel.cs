@@ -125,15 +125,16 @@ public sealed partial class PerformanceViewModel : PageViewModel
             // the prior state can be restored later.
             var backup = StartupInventory.SetUserItemEnabled(row.Item, wantEnabled);
             _history.RecordOperation(
-                title: wantEnabled ? "EnableStartupItem" : "DisableStartupItem",
+                kind: wantEnabled ? "EnableStartupItem" : "DisableStartupItem",
                 target: row.Name,
-                result: "Succeeded",
-                statusCode: "Resolved",
-                outputFormat: "StartupState",
-                detail: new { row.Name, row.Location, row.Enabled, StateBlobHex = backup is null ? null : Convert.ToHexString(backup) },
-                outputData: new { Enabled = wantEnabled },
-                stateChanged: true,
-                rollbackData: new { OriginalCommand = row.Command });
+                status: "Succeeded",
+                outcome: "Resolved",
+                exitCode: null,
+                changeKind: "StartupState",
+                before: new { row.Name, row.Location, row.Enabled, StateBlobHex = backup is null ? null : Convert.ToHexString(backup) },
+                after: new { Enabled = wantEnabled },
+                reversible: true,
+                detail: new { OriginalCommand = row.Command });
             // The row is updated only after the history entry is written; if either step throws,
             // the row keeps its old state and the error is shown.
             row.Replace(row.Item with { Enabled = wantEnabled });

@@ -74,14 +74,14 @@ public sealed partial class ProgramRow : ObservableObject
     /// text.
     /// </summary>
     public string SizeText => Facts.SizeBytes is { } bytes
-        ? Format.Bytes(bytes) + (Facts.SizeSource == SizeSource.Measured ? " *" : "")
+        ? Format.Bytes(bytes) + (Facts.SizeSource == SizeSource.FolderMeasured ? " *" : "")
         : "unknown";
 
     public string SizeHint =>
         Facts.SizeSource switch
         {
-            SizeSource.Recorded => "Size recorded by the installer (EstimatedSize).",
-            SizeSource.Measured => "* Measured from the install folder on this PC.",
+            SizeSource.Installer => "Size recorded by the installer (EstimatedSize).",
+            SizeSource.FolderMeasured => "* Measured from the install folder on this PC.",
             _ => "Not recorded by the installer. Use 'Measure size' to count the install folder.",
         };
 
@@ -101,13 +101,13 @@ public sealed partial class ProgramRow : ObservableObject
         get
         {
             // Store apps are labelled before the uninstall kind is read, and get no broken marker.
-            if (App.Source == AppSource.WindowsStore)
+            if (App.Source == AppSource.Store)
                 return "Store";
             var label = App.Uninstall.Kind switch
             {
                 UninstallKind.Msi => "MSI",
-                UninstallKind.Exe => "EXE",
-                UninstallKind.None when App.Source == AppSource.Msi => "MSI (hidden)",
+                UninstallKind.Executable => "EXE",
+                UninstallKind.None when App.Source == AppSource.MsiHidden => "MSI (hidden)",
                 UninstallKind.None => "none",
                 _ => "?",
             };

@@ -68,7 +68,7 @@ public sealed partial class RepairViewModel : PageViewModel
             "Component store, quick check", "Reads the flag Windows keeps about damage to its component store (WinSxS), which SFC repairs from. Seconds."));
         Checks.Add(new IntegrityCheck(BrokerOperation.DismScanHealth, BrokerOperation.DismRestoreHealth,
             "Component store, full scan", "Scans the whole component store for damage. Takes 5-20 minutes; the PC stays usable."));
-        Checks.Add(new IntegrityCheck(BrokerOperation.SfcVerify, BrokerOperation.SfcScan,
+        Checks.Add(new IntegrityCheck(BrokerOperation.SfcVerifyOnly, BrokerOperation.SfcScanNow,
             "Protected system files", "Checks Windows system files against their known-good versions, without changing anything. 5-15 minutes."));
     }
 
@@ -114,12 +114,12 @@ public sealed partial class RepairViewModel : PageViewModel
             var interpreted = Interpret(c.Check, r);
             Show(c, interpreted, r);
             _history.SaveRepairResult(
-                sessionId: null,
-                aclAction: c.Check + (c.Volume is null ? "" : " " + c.Volume),
+                operationId: null,
+                checkKind: c.Check + (c.Volume is null ? "" : " " + c.Volume),
                 state: interpreted.State.ToString(),
                 summary: interpreted.Summary,
-                evidenceLine: interpreted.EvidenceLine,
-                rawOutputTail: Tail(r.Output));
+                evidence: interpreted.EvidenceLine,
+                rawTail: Tail(r.Output));
             Status = c.Title + ": " + interpreted.Summary;
         }
         catch (OperationCanceledException e) { Status = await CancelledMessage(e); c.State = "Not checked"; }
@@ -134,13 +134,13 @@ public sealed partial class RepairViewModel : PageViewModel
         // response with no error still goes through the tool interpreter, which reads the exit
         // code.
         if (!r.Ok && r.Error is not null)
-            return new IntegrityResult(IntegrityState.Blocked, r.Error, null);
+            return new IntegrityResult(IntegrityState.Failed, r.Error, null);
         return op switch
         {
             BrokerOperation.DismCheckHealth or BrokerOperation.DismScanHealth or BrokerOperation.DismRestoreHealth => RepairInterpreter.Dism(r.Output, r.ExitCode),
-            BrokerOperation.SfcVerify or BrokerOperation.SfcScan => RepairInterpreter.Sfc(r.Output, r.ExitCode),
+            BrokerOperation.SfcVerifyOnly or BrokerOperation.SfcScanNow => RepairInterpreter.Sfc(r.Output, r.ExitCode),
             BrokerOperation.ChkdskScan => RepairInterpreter.Chkdsk(r.Output, r.ExitCode),
-            _ => new IntegrityResult(r.Ok ? IntegrityState.NoProblems : IntegrityState.Blocked, r.Output, null),
+            _ => new IntegrityResult(r.Ok ? IntegrityState.Healthy : IntegrityState.Failed, r.Output, null),
         };
     }
 
@@ -149,10 +149,10 @@ public sealed partial class RepairViewModel : PageViewModel
         c.Last = result;
         c.State = result.State switch
         {
-            IntegrityState.NoProblems => "No problems found", IntegrityState.ProblemsFound => "Problems found",
+            IntegrityState.Healthy => "No problems found", IntegrityState.Damaged => "Problems found",
             IntegrityState.Repaired => "Repaired", IntegrityState.PartlyRepaired => "Partly repaired",
-            IntegrityState.Unrepairable => "Cannot be repaired here", IntegrityState.RestartNeeded => "Restart needed",
-            IntegrityState.Blocked => "Could not run", _ => "Result not recognised",
+            IntegrityState.NotRepairable => "Cannot be repaired here", IntegrityState.NeedsRestart => "Restart needed",
+            IntegrityState.Failed => "Could not run", _ => "Result not recognised",
         };
         c.Summary = result.Summary;
         // Example: "(no matching line) · exit code 0 · 12 s" when the interpreter found no
@@ -195,7 +195,7 @@ public sealed partial class RepairViewModel : PageViewModel
         try
         {
             Status = "Requesting a restore point…";
-            var rp = await _broker.SendAsync(new BrokerRequest(BrokerOperation.RestorePointCreate, Name: "Before " + repairOp), _cts.Token);
+            var rp = await _broker.SendAsync(new BrokerRequest(BrokerOperation.CreateRestorePoint, Description: "Before " + repairOp), _cts.Token);
             Status = "Running " + BrokerCatalog.All[repairOp].Title + ". This can take a long time; cancelling stops it safely.";
             var rr = await _broker.SendAsync(new BrokerRequest(repairOp), _cts.Token);
             var repairResult = Interpret(repairOp, rr);

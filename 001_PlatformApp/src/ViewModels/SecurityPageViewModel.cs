@@ -75,7 +75,7 @@ public sealed class SecurityPageViewModel : PageViewModel, ISecurityHost
         if (page is null) return;
         // Only findings at Warning or above count, so a report with informational findings alone
         // clears the badge (null, not "0").
-        int count = result.Report.Findings.Count(f => f.Severity >= Severity.Warning);
+        int count = result.Report.Findings.Count(f => f.Severity >= Severity.Low);
         page.BadgeNoun = count == 1 ? "threat finding to check" : "threat findings to check";
         page.Badge = count > 0 ? count.ToString() : null;
     }

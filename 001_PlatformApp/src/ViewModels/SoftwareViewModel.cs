@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.IO;
 using System.Windows;
 using System.Windows.Data;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -128,11 +129,11 @@ public sealed partial class SoftwareViewModel : PageViewModel
 
     public static string SourceLabel(AppSource s) => s switch
     {
-        AppSource.RegistryMachine64 => "all users (64-bit)",
-        AppSource.RegistryMachine32 => "all users (32-bit)",
-        AppSource.RegistryUser      => "this user",
-        AppSource.WindowsInstaller  => "hidden Windows Installer",
-        AppSource.MsixPackage       => "Store/MSIX",
+        AppSource.ArpMachine64 => "all users (64-bit)",
+        AppSource.ArpMachine32 => "all users (32-bit)",
+        AppSource.ArpUser      => "this user",
+        AppSource.MsiHidden    => "hidden Windows Installer",
+        AppSource.Store        => "Store/MSIX",
         _ => s.ToString()
     };
 
@@ -152,7 +153,7 @@ public sealed partial class SoftwareViewModel : PageViewModel
     }
 
     private bool CanOpenApp() =>
-        Selected?.Launch.Kind is LaunchKind.Msix or LaunchKind.AppsFolder or LaunchKind.StartMenuShortcut;
+        Selected?.Launch.Kind is LaunchKind.StoreApp or LaunchKind.Executable or LaunchKind.Shortcut;
 
     [RelayCommand(CanExecute = nameof(CanOpenApp))]
     private void OpenApp()

@@ -98,7 +98,7 @@ public sealed partial class UninstallerViewModel : PageViewModel
         new(ProgramFilter.Large, "Large"),
         new(ProgramFilter.RarelyUsed, "Rarely used"),
         new(ProgramFilter.StoreApps, "Store apps"),
-        new(ProgramFilter.BrokenUninstaller, "Broken uninstaller")
+        new(ProgramFilter.Broken, "Broken uninstaller")
     ];
 
     public IReadOnlyList<Choice<ProgramSort>> SortChoices { get; } =
@@ -106,7 +106,7 @@ public sealed partial class UninstallerViewModel : PageViewModel
         new(ProgramSort.Name, "Name"),
         new(ProgramSort.Publisher, "Publisher"),
         new(ProgramSort.Size, "Size"),
-        new(ProgramSort.InstallDate, "Install date"),
+        new(ProgramSort.Installed, "Install date"),
         new(ProgramSort.LastUsed, "Last used")
     ];
 
@@ -364,11 +364,11 @@ public sealed partial class UninstallerViewModel : PageViewModel
     /// <summary>Text shown for each place a program is registered.</summary>
     public static string ScopeLabel(AppSource s) => s switch
     {
-        AppSource.Machine64 => "All users (64-bit)",
-        AppSource.Machine32 => "All users (32-bit)",
-        AppSource.User => "This user",
-        AppSource.WindowsInstaller => "Hidden Windows Installer",
-        AppSource.Package => "Store / MSIX (this user)",
+        AppSource.ArpMachine64 => "All users (64-bit)",
+        AppSource.ArpMachine32 => "All users (32-bit)",
+        AppSource.ArpUser => "This user",
+        AppSource.MsiHidden => "Hidden Windows Installer",
+        AppSource.Store => "Store / MSIX (this user)",
         _ => s.ToString()
     };
 
@@ -419,7 +419,7 @@ public sealed partial class UninstallerViewModel : PageViewModel
                 // Folders are measured one at a time so the status line can name the current
                 // folder and a cancel stops between or inside a folder.
                 var (bytes, _, _) = await FolderSize.MeasureAsync(row.App.InstallLocation!, _measureCts.Token);
-                row.Facts = row.Facts with { SizeBytes = bytes, SizeSource = SizeSource.MeasuredOnThisPc };
+                row.Facts = row.Facts with { SizeBytes = bytes, SizeSource = SizeSource.FolderMeasured };
                 row.IsMeasuring = false;
                 done++;
             }
@@ -795,7 +795,7 @@ public sealed partial class UninstallerViewModel : PageViewModel
     private void FillStoreApps()
     {
         StoreApps.Clear();
-        foreach (var r in _all.Where(r => r.App.Source == AppSource.Package)
+        foreach (var r in _all.Where(r => r.App.Source == AppSource.Store)
                               .OrderBy(r => r.Name, StringComparer.CurrentCultureIgnoreCase))
             StoreApps.Add(r);
         StoreStatus = $"{StoreApps.Count} Store apps for this user. " +
@@ -1038,7 +1038,7 @@ public sealed partial class UninstallerViewModel : PageViewModel
     {
         var snap = _store.LatestSnapshot(app.Key, "trace");
         return snap == null ? [] : InstallTrace.Candidates(snap,
-            TraceCollector.StillPresent, inputs.WindowsDir, inputs.ProtectedPaths);
+            TraceCollector.StillPresent, inputs.WindowsDir, inputs.SystemRoots);
     }
 
     private readonly QuarantineStore _quarantine = new(Path.Combine(AppInfo.DataDirectory, "quarantine"));
@@ -1221,7 +1221,7 @@ public sealed partial class UninstallerViewModel : PageViewModel
         }
         var receipt = new UninstallReceipt(
             Id: Guid.NewGuid().ToString("N"),
-            EntryHash: entryHash,
+            OperationId: entryHash,
             AppKey: app.Key, AppName: app.Name, Publisher: app.Publisher, Version: app.Version,
             Mode: ReceiptBuilder.ModeFor(plan, QuietUninstall),
             At: DateTimeOffset.Now,
@@ -1231,11 +1231,11 @@ public sealed partial class UninstallerViewModel : PageViewModel
             RestartNeeded: outcome.RestartNeeded,
             Message: outcome.Message,
             Diff: diff,
-            BeforeItems: before?.Count(FootprintKind.File) ?? 0,
-            BeforeBytes: before?.TotalFileBytes ?? 0,
+            FilesBefore: before?.Count(FootprintKind.File) ?? 0,
+            BytesBefore: before?.TotalFileBytes ?? 0,
             LeftoversMoved: [],
-            Note: null,
-            AuditAfter: _history.ReadAudit(1).FirstOrDefault()?.Seq);
+            RestorePoint: null,
+            AuditSeq: _history.ReadAudit(1).FirstOrDefault()?.Seq);
         _store.SaveReceipt(receipt);
         RefreshReceipts();
         return outcome;
@@ -1380,7 +1380,7 @@ public sealed partial class UninstallerViewModel : PageViewModel
             {
                 // Only folders moved directly and registry keys through the helper are handled;
                 // every other kind is reported and left in the list.
-                if (c.Route == RemovalRoute.Direct && c.Kind == LeftoverKind.Folder)
+                if (c.Route == RemovalRoute.Quarantine && c.Kind == LeftoverKind.Folder)
                 {
                     var rec = _quarantine.Move(c.Target, appName, windows);
                     moved.Add(c.Target);
@@ -1389,7 +1389,7 @@ public sealed partial class UninstallerViewModel : PageViewModel
                         new { c.Target }, new { rec.StoredPath }, true,
                         new { rec.Id });
                 }
-                else if (c.Route == RemovalRoute.Helper && c.Kind == LeftoverKind.RegistryKey)
+                else if (c.Route == RemovalRoute.ExportThenDelete && c.Kind == LeftoverKind.RegistryKey)
                 {
                     // The key is exported before it is deleted; a failed export or delete leaves
                     // the item listed and records the reason.

@@ -26,7 +26,7 @@ public sealed class FootprintCollector
     /// registration or name.
     /// </summary>
     public Task<FootprintSnapshot> CollectAsync(InstalledApp app, string kind, bool includeFiles,
-        IEnumerable<InstalledApp> others, CancellationToken ct) => Task.Run(() =>
+        IEnumerable<InstalledApp> others, CancellationToken ct = default) => Task.Run(() =>
     {
         // Shortcut and scheduler reads are the slow parts and stay put within
         // the TTL: a preview followed by an uninstall gathers twice.
@@ -58,7 +58,7 @@ public sealed class FootprintCollector
             items.Add(new FootprintItem(FootprintKind.Service, service.Name,
                 service.Display + " · " + service.StartMode, null));
         foreach (var task in Tasks().Where(t => Footprints.IsInside(Footprints.CommandTarget(t.Command), folder)))
-            items.Add(new FootprintItem(FootprintKind.Task, task.Name, task.Command, null));
+            items.Add(new FootprintItem(FootprintKind.ScheduledTask, task.Name, task.Command, null));
         foreach (var run in RunEntries.Read().Where(r => Footprints.IsInside(Footprints.CommandTarget(r.Command), folder)))
             items.Add(new FootprintItem(FootprintKind.RunEntry, run.Id, run.Command, null));
 

@@ -18,10 +18,10 @@ public static class LeftoverGatherer
     /// <summary>
     /// Runs the whole gathering on a worker thread; cancellation is checked between the slow
     /// phases, so a cancel lands after the current phase ends. Services and tasks are skipped below
-    /// Moderate, and registry value mentions below Deep.
+    /// Moderate, and registry value mentions below Advanced.
     /// </summary>
     public static Task<LeftoverInputs> GatherAsync(InstalledApp app, IReadOnlyList<InstalledApp> others,
-        ScanLevel level, CancellationToken ct)
+        ScanLevel level, CancellationToken ct = default)
     {
         return Task.Run(() =>
         {
@@ -44,7 +44,7 @@ public static class LeftoverGatherer
             // never descended. That keeps the walk free of cycles and out of other volumes.
             var folders = LeftoverScanner.Find(app, roots, windows, Directory.Exists,
                 d => Directory.EnumerateDirectories(d).Where(x => (new DirectoryInfo(x).Attributes
-                    & FileAttributes.ReparsePoint) == 0), others: others2);
+                    & FileAttributes.ReparsePoint) == 0), otherAppFolders: others2);
             ct.ThrowIfCancellationRequested();
 
             // Passes the unfiltered list of others. The rules get the target itself among them,
@@ -63,8 +63,8 @@ public static class LeftoverGatherer
 
             var shortcuts = ReadShortcuts(app);
 
-            // Registry values that mention the install folder are gathered from the Deep level up only.
-            var mentions = level >= ScanLevel.Deep
+            // Registry values that mention the install folder are gathered from the Advanced level up only.
+            var mentions = level >= ScanLevel.Advanced
                 ? RegistryValuesMentioning(app.InstallLocation, ct)
                 : Array.Empty<RegistryValueFact>();
 

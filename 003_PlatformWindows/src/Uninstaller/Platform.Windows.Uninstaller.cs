@@ -71,7 +71,7 @@ public static class UpdateReader
     /// Hotfixes and uninstall keys are collected separately and merged at the end; a WMI failure
     /// leaves only the registry entries, and an unreadable hive only drops that hive.
     /// </summary>
-    public static Task<IReadOnlyList<UpdateEntry>> ReadAsync(CancellationToken ct) =>
+    public static Task<IReadOnlyList<UpdateEntry>> ReadAsync(CancellationToken ct = default) =>
         Task.Run<IReadOnlyList<UpdateEntry>>(() =>
         {
             List<UpdateEntry> fromWmi = [];
@@ -141,7 +141,7 @@ public static class UpdateReader
 /// (with _locales messages.json for en, en_US and en_GB), Firefox extensions.json.</summary>
 public static class BrowserExtensionReader
 {
-    public static Task<IReadOnlyList<BrowserExtension>> ReadAsync(CancellationToken ct) =>
+    public static Task<IReadOnlyList<BrowserExtension>> ReadAsync(CancellationToken ct = default) =>
         Task.Run<IReadOnlyList<BrowserExtension>>(() =>
         {
             List<BrowserExtension> list = [];
@@ -257,7 +257,7 @@ public static class BrowserExtensionReader
 /// <summary>Startup enablement reader, via Platform.Windows.StartupInventory.</summary>
 public static class StartupRefs
 {
-    public static async Task<IReadOnlyList<StartupRef>> ReadAsync(CancellationToken ct) =>
+    public static async Task<IReadOnlyList<StartupRef>> ReadAsync(CancellationToken ct = default) =>
         (await new StartupInventory(new SignatureVerifier()).ReadAsync(ct)).Select(i => new StartupRef(
             i.Name, i.Command, i.TargetPath, i.Publisher, i.Enabled,
             i.Location switch { StartupLocation.RunHkcu => "Run (this user)", StartupLocation.RunHklm64 => "Run (all users)",
@@ -270,7 +270,7 @@ public static class StartupRefs
 /// scheduled tasks and run entries. Metadata only; reparse points are neither followed nor listed.</summary>
 public static class TraceCollector
 {
-    public static Task<FootprintSnapshot> CaptureAsync(string label, CancellationToken ct) =>
+    public static Task<FootprintSnapshot> CaptureAsync(string label, CancellationToken ct = default) =>
         Task.Run(() =>
         {
             List<FootprintItem> items = [];
@@ -288,9 +288,24 @@ public static class TraceCollector
             foreach ((string name, string cmd) in TaskReader.Read())
                 items.Add(new FootprintItem(FootprintKind.ScheduledTask, name, cmd));
             foreach (RunEntry r in RunEntries.Read())
-                items.Add(new FootprintItem(FootprintKind.Startup, r.Id, r.Command));
+                items.Add(new FootprintItem(FootprintKind.RunEntry, r.Id, r.Command));
             return new FootprintSnapshot("trace-system", label, "trace-system", DateTimeOffset.UtcNow, items, false);
         }, ct);
+
+    /// <summary>
+    /// Whether a traced item is still on the machine, asked of the same reader that recorded it,
+    /// so the ids compare as written. Shortcuts and unknown kinds count as gone unless the file
+    /// is there.
+    /// </summary>
+    public static bool StillPresent(FootprintItem item) => item.Kind switch
+    {
+        FootprintKind.Folder => Directory.Exists(item.Id),
+        FootprintKind.RegistryKey => RegKeys.KeyExists(item.Id),
+        FootprintKind.Service => ServiceRegistry.Read().Any(s => s.Name.Equals(item.Id, StringComparison.OrdinalIgnoreCase)),
+        FootprintKind.ScheduledTask => TaskReader.Read().Any(t => t.Name.Equals(item.Id, StringComparison.OrdinalIgnoreCase)),
+        FootprintKind.RunEntry => RunEntries.Read().Any(r => r.Id.Equals(item.Id, StringComparison.OrdinalIgnoreCase)),
+        _ => File.Exists(item.Id),
+    };
 
     /// <summary>Adds the files below each traced folder, capped at 20 000; reparse points are skipped.</summary>
     public static FootprintSnapshot AddFiles(FootprintSnapshot trace)
@@ -360,7 +375,7 @@ public static class TraceCollector
                 foreach (string name in k.GetSubKeyNames())
                 {
                     string child = path + "\\" + name;
-                    items.Add(new FootprintItem(FootprintKind.Registry, label + "\\" + child));
+                    items.Add(new FootprintItem(FootprintKind.RegistryKey, label + "\\" + child));
                     // Classes, Microsoft and WOW6432Node are still listed but not descended into,
                     // keeping the walk off large shared subtrees.
                     if (d > 1 && !name.Equals("Classes", StringComparison.OrdinalIgnoreCase)

@@ -12,7 +12,7 @@ public static class RegistrationKey
 {
     /// <summary>
     /// Returns null for keys without a colon and for sources other than the three registry ones.
-    /// Example: Key "User:Foo" with Source User gives
+    /// Example: Key "ArpUser:Foo" with Source ArpUser gives
     /// HKCU\Software\Microsoft\Windows\CurrentVersion\Uninstall\Foo.
     /// </summary>
     public static string? Path(InstalledApp app)
@@ -25,9 +25,9 @@ public static class RegistrationKey
         var subKey = app.Key[(colon + 1)..];
         return app.Source switch
         {
-            AppSource.Machine => @"HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + subKey,
-            AppSource.MachineWow => @"HKLM\SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\" + subKey,
-            AppSource.User => @"HKCU\Software\Microsoft\Windows\CurrentVersion\Uninstall\" + subKey,
+            AppSource.ArpMachine64 => @"HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + subKey,
+            AppSource.ArpMachine32 => @"HKLM\SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\" + subKey,
+            AppSource.ArpUser => @"HKCU\Software\Microsoft\Windows\CurrentVersion\Uninstall\" + subKey,
             _ => null,
         };
     }

@@ -16,7 +16,7 @@ public static class RegistryRemoval
     /// <summary>Only keys that are *under* HKCU\Software can be removed here.
     /// Returns (ok, message, savedFile path).</summary>
     public static async Task<(bool ok, string message, string? file)> ExportThenDeleteAsync(
-        string keyPath, string exportFolder, CancellationToken ct)
+        string keyPath, string exportFolder, CancellationToken ct = default)
     {
         // The sub path must contain a backslash, so it is at least two levels deep. A bare
         // "Software" is refused, and only keys below it pass.

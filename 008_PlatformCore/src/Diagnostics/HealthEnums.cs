@@ -64,9 +64,13 @@ public enum EvidenceKind
     Wmi,
     CommandOutput,
     Metric,
+    /// <summary>A live network probe: ping, DNS lookup or HTTP request.</summary>
+    Probe,
+    /// <summary>An outside service's answer, such as an online hash lookup.</summary>
+    Reference,
 }
 
-/// <summary>The seven symptom areas.</summary>
+/// <summary>The seven symptom areas, then the two areas of the Repair page's checks.</summary>
 public enum Area
 {
     /// <summary>
@@ -79,4 +83,8 @@ public enum Area
     Hardware,
     Security,
     Integrity,
+    /// <summary>Network checks; only the Repair page runs them.</summary>
+    Network,
+    /// <summary>Windows Update troubleshooting checks; only the Repair page runs them.</summary>
+    TroubleshootingPacks,
 }

@@ -394,13 +394,13 @@ public static class HealthRules
         var off = security.Value.FirewallProfiles.Where(p => p.Enabled == false).ToList();
         if (off.Count == 0) return CheckResult.Pass("SEC-002", Area.Security, "Windows Firewall profiles");
 
-        var names = string.Join(", ", off.Select(p => p.Name));
+        var names = string.Join(", ", off.Select(p => p.Profile));
         // Certainty is only Likely because a different firewall product may be protecting the
         // machine while Windows Firewall is off.
         var f = Finding.Create("SEC-002", Area.Security, Severity.Medium, Certainty.Likely,
             $"Windows Firewall is off for: {names}",
             "If no other firewall product protects this PC, turn Windows Firewall back on in Windows Security.",
-            Ev(EvidenceKind.Wmi, "root\\StandardCimv2 MSFT_NetFirewallProfile", string.Join("; ", security.Value.FirewallProfiles.Select(p => $"{p.Name}={p.Enabled}")), now),
+            Ev(EvidenceKind.Wmi, "root\\StandardCimv2 MSFT_NetFirewallProfile", string.Join("; ", security.Value.FirewallProfiles.Select(p => $"{p.Profile}={p.Enabled}")), now),
             new[] { FixActionIds.OpenWindowsSecurity });
         return CheckResult.FromFindings("SEC-002", Area.Security, "Windows Firewall profiles", new[] { f });
     }

@@ -31,5 +31,6 @@ public sealed record ProcessIdentity(
     SignatureInfo Signature,
     int SessionId,
     bool IsOwnProcess,
-    bool AccessDenied
+    bool AccessDenied,
+    bool Exited = false
 );

@@ -125,7 +125,7 @@ public sealed class ProtectionRules
             // Unsigned or unverifiable files are accepted inside the Windows folder, because many
             // system binaries carry catalog signatures that a per-file check reports as unsigned.
             var systemOwned = IsInWindowsFolder(p.Path) &&
-                              (p.Signature.IsMicrosoft || p.Signature.State is SignatureState.Unsigned or SignatureState.Error);
+                              (p.Signature.IsMicrosoft || p.Signature.State is SignatureState.Unsigned or SignatureState.Unavailable);
 
             if (systemOwned)
             {

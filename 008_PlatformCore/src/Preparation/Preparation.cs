@@ -91,7 +91,7 @@ public static class Readiness
                : f.Security.Antivirus.Any(a => a.Enabled && a.UpToDate) ? new Criterion(id, "Antivirus on and up to date", CriterionResult.Pass, string.Join(", ", f.Security.Antivirus.Where(a => a.Enabled).Select(a => a.Name)))
                : new Criterion(id, "Antivirus on and up to date", CriterionResult.Fail, f.Security.Antivirus.Count == 0 ? "No antivirus registered" : "Not enabled or out of date"),
             "firewall-on" => f.Security?.FirewallReadable is true
-               ? f.Security.FirewallProfiles.Where(p => !p.On).Select(p => p.Name).ToList() is var off && off.Count == 0
+               ? f.Security.FirewallProfiles.Where(p => !p.Enabled).Select(p => p.Profile).ToList() is var off && off.Count == 0
                  ? new Criterion(id, "Firewall on for all profiles", CriterionResult.Pass, "All on")
                  : new Criterion(id, "Firewall on for all profiles", CriterionResult.Warn, "Off: " + string.Join(", ", off) + " (another firewall may be in charge)")
                : NC(id, "Firewall on for all profiles", "Not read."),
@@ -103,13 +103,13 @@ public static class Readiness
                  ? new Criterion(id, "Drives report no problems", CriterionResult.Pass, "No warning signs reported by the drives (this is not a guarantee)")
                  : new Criterion(id, "Drives report no problems", CriterionResult.Fail, string.Join("; ", bdisks.Select(d => d.FriendlyName + ": " + d.HealthStatus))),
             "health-no-critical" => f.Health is null ? NC(id, "No critical or important health findings", "Run a health check first.")
-               : f.Health.AllFindings.Where(x => x.Severity >= FindingSeverity.Important).ToList() is var crit && crit.Count == 0
+               : f.Health.AllFindings.Where(x => x.Severity >= Severity.High).ToList() is var crit && crit.Count == 0
                  ? new Criterion(id, "No critical or important health findings", CriterionResult.Pass, $"{f.Health.ChecksRan} of {f.Health.ChecksApplicable} checks ran")
                  : new Criterion(id, "No critical or important health findings", CriterionResult.Fail, string.Join("; ", crit.Take(3).Select(x => x.Title))),
             "stable-14d" => f.Health is null ? NC(id, "No crashes or unexpected shutdowns in 14 days", "Run a health check first.")
                : f.Health.AllFindings.Where(x => x.RuleId is "STAB-001" or "STAB-002").ToList() is var inst && inst.Count == 0
                  ? new Criterion(id, "No crashes or unexpected shutdowns in 14 days", CriterionResult.Pass, "None recorded")
-                 : new Criterion(id, "No crashes or unexpected shutdowns in 14 days", inst.Any(x => x.Severity >= FindingSeverity.Important) ? CriterionResult.Fail : CriterionResult.Warn, string.Join("; ", inst.Select(x => x.Title))),
+                 : new Criterion(id, "No crashes or unexpected shutdowns in 14 days", inst.Any(x => x.Severity >= Severity.High) ? CriterionResult.Fail : CriterionResult.Warn, string.Join("; ", inst.Select(x => x.Title))),
             "startup-count" => f.EnabledStartupItems is { } n ? new Criterion(id, "Reasonable number of startup programs", n <= 15 ? CriterionResult.Pass : CriterionResult.Warn, $"{n} enabled (review each; more is not automatically a problem)")
                : NC(id, "Reasonable number of startup programs", "Startup list not read."),
             "boot-time" => f.LastBootSeconds is { } s ? new Criterion(id, "Boot time", s <= 60 ? CriterionResult.Pass : CriterionResult.Warn, $"Last boot took {s:0} s")

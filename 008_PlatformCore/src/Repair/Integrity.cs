@@ -1,17 +1,4 @@
-using System.Buffers;
-
 namespace Platform.Core.Repair;
-
-/// <summary>
-/// Outcome of an integrity check, with Unknown when the check could not decide.
-/// </summary>
-public enum IntegrityState
-{
-    Clean,
-    Repaired,
-    NotRepairable,
-    Unknown,
-}
 
 /// <summary>
 /// EvidenceLine is optional and holds the supporting line when one exists.

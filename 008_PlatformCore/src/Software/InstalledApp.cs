@@ -34,5 +34,5 @@ public sealed record InstalledApp(
     /// <summary>
     /// Computes the full uninstall command on each read.
     /// </summary>
-    public bool HasUninstaller => Uninstall.Kind is UninstallKind.Msi or UninstallKind.Exe or UninstallKind.StorePackage;
+    public bool HasUninstaller => Uninstall.Kind is UninstallKind.Msi or UninstallKind.Executable or UninstallKind.StorePackage;
 }

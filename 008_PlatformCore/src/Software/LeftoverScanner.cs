@@ -1,5 +1,3 @@
-using Platform.Core.IO;
-
 namespace Platform.Core.Software;
 
 /// <summary>A folder that may be left behind after an uninstall, with a reason a person can judge.</summary>

@@ -108,7 +108,7 @@ public static class UninstallPlanner
 
         // Only machine-wide and hidden Windows Installer entries flag admin. Per-user and Store
         // installs do not.
-        bool mayNeedAdmin = app.Source is AppSource.Machine or AppSource.Machine32 or AppSource.MsiHidden;
+        bool mayNeedAdmin = app.Source is AppSource.ArpMachine64 or AppSource.ArpMachine32 or AppSource.MsiHidden;
 
         var steps = new List<string>();
         if (blocked == null)

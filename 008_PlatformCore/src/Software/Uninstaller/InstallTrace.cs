@@ -92,7 +92,7 @@ public static class InstallTrace
                 case FootprintKind.RegistryKey:
                     output.Add(new LeftoverCandidate(LeftoverKind.RegistryKey, i.Id, LeftoverConfidence.High,
                         detail, i.Detail, null, ScanLevel.Safe,
-                        i.Id.StartsWith("HKCU", StringComparison.OrdinalIgnoreCase) ? RemovalRoute.RegistryBackup : RemovalRoute.HelperVmPending));
+                        i.Id.StartsWith("HKCU", StringComparison.OrdinalIgnoreCase) ? RemovalRoute.ExportThenDelete : RemovalRoute.HelperVmPending));
                     break;
                 case FootprintKind.Service:
                     output.Add(new LeftoverCandidate(LeftoverKind.Service, i.Id, LeftoverConfidence.High,

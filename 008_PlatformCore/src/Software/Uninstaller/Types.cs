@@ -17,9 +17,6 @@ public enum FootprintKind
 /// <summary>Where a leftover item was found.</summary>
 public enum LeftoverKind { Folder, RegistryKey, RegistryValue, Service, ScheduledTask, Shortcut }
 
-/// <summary>How a program is asked to uninstall itself.</summary>
-public enum UninstallMode { Standard, Quiet, Forced, StoreApp }
-
 /// <summary>What kind of browser holds an extension folder.</summary>
 public enum BrowserKind { Edge, Chrome, Firefox }
 
