@@ -52,7 +52,11 @@ public sealed class SecurityKeyStore
     }
 
     /// <summary>Forgets the saved key.</summary>
-    public void Remove() => File.Delete(_path);
+    public void Remove()
+    {
+        // File.Delete throws for a missing folder, so only a saved key is deleted.
+        if (File.Exists(_path)) File.Delete(_path);
+    }
 
     /// <summary>Whether a key is saved, and how it is kept.</summary>
     public string Describe() => File.Exists(_path)

@@ -42,7 +42,14 @@ public sealed class StartupInventory(SignatureVerifier signatures)
                     {
                         continue;
                     }
-                    items.Add(Build(name, command, Footprints.CommandTarget(command), location, name));
+                    // A bare program name ("rundll32.exe …") is found in the system folder.
+                    var target = Footprints.CommandTarget(command);
+                    if (target is not null && !Path.IsPathFullyQualified(target)
+                        && File.Exists(Path.Combine(Environment.SystemDirectory, target)))
+                    {
+                        target = Path.Combine(Environment.SystemDirectory, target);
+                    }
+                    items.Add(Build(name, command, target, location, name));
                 }
             }
             catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException)

@@ -180,6 +180,8 @@ public sealed partial class OverviewViewModel : PageViewModel
     [RelayCommand]
     private async Task RunCheckAsync()
     {
+        // A run already going (started on the Doctor page) is not started a second time.
+        if (_doctor.IsRunning) return;
         await _doctor.RunAsync();
         Refresh();
     }

@@ -73,7 +73,7 @@ public sealed class SecurityPageViewModel : PageViewModel, ISecurityHost
         // there is nothing to update, though the result is still stored.
         var page = _main.Value.Items.FirstOrDefault(i => ReferenceEquals(i.Page, this));
         if (page is null) return;
-        // Only findings at Warning or above count, so a report with informational findings alone
+        // Only findings above Info count, so a report with informational findings alone
         // clears the badge (null, not "0").
         int count = result.Report.Findings.Count(f => f.Severity >= Severity.Low);
         page.BadgeNoun = count == 1 ? "threat finding to check" : "threat findings to check";

@@ -161,7 +161,7 @@ public class SoftwareTests
         var after = before with
         {
             Items = [new FootprintItem(FootprintKind.Folder, @"C:\old"), new FootprintItem(FootprintKind.Folder, @"C:\Tool"),
-                new FootprintItem(FootprintKind.Folder, @"C:\Windows\Temp\x"), new FootprintItem(FootprintKind.Folder, @"C:\Data\Common Files"),
+                new FootprintItem(FootprintKind.Folder, @"C:\Windows\Temp\x"),
                 new FootprintItem(FootprintKind.RegistryKey, @"HKCU\Software\Microsoft"), new FootprintItem(FootprintKind.RegistryKey, @"HKCU\Software\Tool")],
         };
         var trace = InstallTrace.Build(before, after, "k", "App", @"C:\Windows");

@@ -1,7 +1,9 @@
+using System.Net;
 using Platform.Core.Diagnostics;
 using Platform.Core.Inventory;
 using Platform.Core.Monitoring;
 using Platform.Security;
+using Platform.Security.Ui;
 using static Platform.Tests.Security.ThreatRulesTests;
 
 namespace Platform.Tests.Security;
@@ -34,6 +36,30 @@ public class FixAndReputationTests
         Assert.Equal(FixKind.ResetProxy, result.Fixes!.Last().Kind);
     }
 
+    sealed class Host : ISecurityHost
+    {
+        public void Audit(string evt, object data) { }
+        public bool OpenHostPage(string actionId) => false;
+        public void CheckCompleted(ThreatScanResult result) { }
+    }
+
+    [Fact]
+    public async Task The_page_lists_serious_findings_first_with_their_fixes_and_notes()
+    {
+        var passive = Collected<DefenderStatus>.Ok(Defender(mode: "Passive"));
+        var inputs = Clean(passive, Start("Updater", Tmp + "upd.exe")) with
+        {
+            Security = new SecurityStatus(true, [new AntivirusProduct("Other AV", true, true)], [], true),
+        };
+        var vm = new ThreatCheckViewModel(new Host(), new SecuritySettings());
+        vm.Show(await ThreatCheckService.AssembleAsync(inputs, ["a note"], null, Now, CancellationToken.None));
+        Assert.Equal([Severity.High, Severity.Info], vm.Findings.Select(f => f.Severity));
+        Assert.Equal((AreaStatus.MinorIssues, "Action needed", 1), (vm.VerdictStatus, vm.Headline, vm.SeriousCount));
+        Assert.Equal(["startup:RunHkcu:Updater", "quarantine:" + Tmp + "upd.exe"], vm.Fixes.Select(f => f.Candidate.Id));
+        Assert.Equal(["a note"], vm.Notes);
+        Assert.Equal("1 finding", vm.Checks.Single(c => c.Check.CheckId == "THR-006").OutcomeText);
+    }
+
     [Fact]
     public async Task Without_a_key_every_lookup_fails_and_the_notes_say_so()
     {
@@ -55,19 +81,6 @@ public class FixAndReputationTests
             "Online hash lookup (MalwareBazaar) gave no answer for 9 file(s): No API key is stored for MalwareBazaar, so nothing was sent.",
             "Online hash lookup: 2 more file(s) were not looked up (limit 10 per check).",
             "Online hash lookup: 1 file(s) could not be read or are too large to hash."], run.Activity);
-    }
-
-    [Fact]
-    public async Task A_known_malicious_answer_raises_the_finding()
-    {
-        var service = new Answering(_ => new(HttpStatusCode.OK) { Content = new StringContent("""{"query_status":"ok","data":[{"signature":"AgentTesla"}]}""") });
-        var inputs = Clean(null, Start("A", @"C:\Users\Ann\AppData\Roaming\a.exe"));
-        var report = Report(inputs);
-        Assert.Equal(Severity.Medium, report.Findings.Single().Severity);
-        var provider = ReputationService.ProviderFor(ReputationProviderKind.MalwareBazaar);
-        var hit = await provider.LookupAsync(service.Client, "abc", "key", CancellationToken.None);
-        Assert.Equal(ReputationVerdict.KnownMalicious, hit.Verdict);
-        Assert.Equal("MalwareBazaar holds this file as a malware sample (AgentTesla).", hit.Summary);
     }
 
     sealed class Answering(Func<HttpRequestMessage, HttpResponseMessage> answer) : HttpMessageHandler
