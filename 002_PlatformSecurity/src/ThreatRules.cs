@@ -23,11 +23,6 @@ public static class ThreatRules
     private const string OpenWindowsSecurity = "OPEN_WINDOWS_SECURITY";
     private const string RunDefenderScan = "RUN_DEFENDER_SCAN";
 
-    private static readonly string[] ExecutableExtensions = ["exe", "dll", "scr", "com", "ps1", "bat", "cmd", "vbs", "js", "msi"];
-
-    /// <summary>The hosts whose blocking or redirection stops Windows Update and Defender's definitions.</summary>
-    private static readonly string[] UpdateHosts = ["microsoft.com", "windowsupdate.com", "windows.com"];
-
     /// <summary>Microsoft Defender's name for its SeverityID.</summary>
     public static string SeverityName(int defenderSeverityId) => defenderSeverityId switch
     {
@@ -55,9 +50,12 @@ public static class ThreatRules
         List<Finding> found = [];
         if (!d.AntivirusEnabled || d.IsPassive)
         {
-            // Defender steps back when another antivirus registers with Security Center.
-            var others = i.Security?.Antivirus
-                .Where(a => a.Enabled && !a.Name.Contains("Defender", StringComparison.OrdinalIgnoreCase)).Select(a => a.Name).ToList() ?? [];
+            // Defender steps back when another antivirus registers with Security Center; without
+            // Security Center's list there is no telling whether one did.
+            if (i.Security is not { SecurityCenterAvailable: true } security)
+                return NotRun(id, name, "Microsoft Defender is not the active antivirus, and Windows Security's list of antivirus products could not be read.");
+            var others = security.Antivirus
+                .Where(a => a.Enabled && !a.Name.Contains("Defender", StringComparison.OrdinalIgnoreCase)).Select(a => a.Name).ToList();
             found.Add(others.Count > 0
                 ? Make(id, Severity.Info, Certainty.Confirmed, "Another antivirus protects this PC",
                     $"Microsoft Defender is not the active antivirus; Windows Security reports {string.Join(", ", others)} as on. Its own scans and settings apply.",
@@ -138,23 +136,12 @@ public static class ThreatRules
             found.Add(Make(id, Severity.Low, Certainty.Confirmed, "Blocking of potentially unwanted apps is off",
                 "Microsoft Defender lets adware, bundlers and similar unwanted programs install.",
                 [new(EvidenceKind.Wmi, source, "PUAProtection = 0", now)], OpenWindowsSecurity));
-        if (p.Exclusions is { } x)
-        {
-            var entries = x.Paths.Select(e => ("Folder or file", e)).Concat(x.Extensions.Select(e => ("Extension", e)))
-                .Concat(x.Processes.Select(e => ("Process", e))).ToList();
-            var risky = entries.Where(e => e.Item1 == "Extension"
-                ? ExecutableExtensions.Contains(e.Item2.TrimStart('*', '.'), StringComparer.OrdinalIgnoreCase)
-                : e.Item2.TrimEnd('\\').Length <= 2 || i.Environment.RiskOf(e.Item2.TrimEnd('\\') + "\\") != LocationRisk.Normal).ToList();
-            if (risky.Count > 0)
-                found.Add(Make(id, Severity.High, Certainty.Likely, "Microsoft Defender is told to skip places malware uses",
-                    "Defender does not scan these: a whole drive, a user or temporary folder, or a kind of program file. Malware adds such exclusions to hide; if you did not add them yourself, remove them in Windows Security.",
-                    [.. risky.Select(e => new Evidence(EvidenceKind.Wmi, source, $"{e.Item1} excluded: {e.Item2}", now))], OpenWindowsSecurity, RunDefenderScan));
-            var rest = entries.Except(risky).ToList();
-            if (rest.Count > 0)
-                found.Add(Make(id, Severity.Info, Certainty.Confirmed, $"Microsoft Defender skips {rest.Count} excluded item(s)",
-                    "These exclusions were set by you or a program. Defender does not scan them.",
-                    [.. rest.Select(e => new Evidence(EvidenceKind.Wmi, source, $"{e.Item1} excluded: {e.Item2}", now))], OpenWindowsSecurity));
-        }
+        if (p.Exclusions is { } x && x.Paths.Count + x.Extensions.Count + x.Processes.Count > 0)
+            found.Add(Make(id, Severity.Low, Certainty.Confirmed, "Microsoft Defender skips excluded items",
+                "Defender does not scan these. Malware adds exclusions to hide; if you or your organisation did not add them, remove them in Windows Security.",
+                [.. x.Paths.Select(e => new Evidence(EvidenceKind.Wmi, source, "Folder or file excluded: " + e, now)),
+                    .. x.Extensions.Select(e => new Evidence(EvidenceKind.Wmi, source, "Extension excluded: " + e, now)),
+                    .. x.Processes.Select(e => new Evidence(EvidenceKind.Wmi, source, "Process excluded: " + e, now))], OpenWindowsSecurity, RunDefenderScan));
         // Exclusions that were not read leave the reason on the check rather than a clean list.
         return new(id, Area.Security, name, found.Count > 0 ? CheckOutcome.Finding : CheckOutcome.Pass, found, p.Exclusions is null ? p.ExclusionsNote : null);
     }
@@ -220,32 +207,23 @@ public static class ThreatRules
         const string id = "THR-008", name = "Hosts file";
         if (i.Hosts?.Value is not { } text)
             return NotRun(id, name, i.Hosts?.Error);
-        List<Evidence> updates = [], redirects = [];
+        List<Evidence> redirects = [];
         var lines = text.Split('\n');
         for (var n = 0; n < lines.Length; n++)
         {
             var parts = lines[n].Split('#')[0].Split([' ', '\t', '\r'], StringSplitOptions.RemoveEmptyEntries);
-            if (parts.Length < 2 || !IPAddress.TryParse(parts[0], out var address))
+            // Names sent to this PC itself or to no address are blocked, as ad blockers do; any
+            // other address redirects them.
+            if (parts.Length < 2 || !IPAddress.TryParse(parts[0], out var address)
+                || IPAddress.IsLoopback(address) || address.Equals(IPAddress.Any) || address.Equals(IPAddress.IPv6Any))
                 continue;
-            var blocking = IPAddress.IsLoopback(address) || address.Equals(IPAddress.Any) || address.Equals(IPAddress.IPv6Any);
-            var evidence = new Evidence(EvidenceKind.File, "hosts file", $"Line {n + 1}: {lines[n].Trim()}", now);
-            // Blocking ordinary sites is what ad blockers do; blocking or redirecting the update
-            // sites is not.
-            if (parts.Skip(1).Any(h => UpdateHosts.Any(u => h.Equals(u, StringComparison.OrdinalIgnoreCase) || h.EndsWith("." + u, StringComparison.OrdinalIgnoreCase))))
-                updates.Add(evidence);
-            else if (!blocking)
-                redirects.Add(evidence);
+            redirects.Add(new Evidence(EvidenceKind.File, "hosts file", $"Line {n + 1}: {lines[n].Trim()}", now));
         }
-        List<Finding> found = [];
-        if (updates.Count > 0)
-            found.Add(Make(id, Severity.High, Certainty.Likely, "The hosts file blocks or redirects Microsoft's update sites",
-                "Windows Update and Microsoft Defender's definitions come from these sites. Malware edits the hosts file this way to keep protection out of date.",
-                updates, "REVIEW_HOSTS_FILE"));
-        if (redirects.Count > 0)
-            found.Add(Make(id, Severity.Medium, Certainty.Hypothesis, "The hosts file sends web addresses to other servers",
-                "These names lead to the address in the hosts file instead of the real site. Some programs and networks do this on purpose; malware does it to fake web sites.",
-                redirects, "REVIEW_HOSTS_FILE"));
-        return Result(id, name, found);
+        if (redirects.Count == 0)
+            return Result(id, name, []);
+        return Result(id, name, [Make(id, Severity.Medium, Certainty.Hypothesis, "The hosts file sends web addresses to other servers",
+            "These names lead to the address in the hosts file instead of the real site. Some programs and networks do this on purpose; malware does it to fake web sites.",
+            redirects, "REVIEW_HOSTS_FILE")]);
     }
 
     private static CheckResult Tasks(ThreatInputs i, DateTimeOffset now)

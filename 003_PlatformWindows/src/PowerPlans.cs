@@ -2,8 +2,8 @@ using System.Runtime.InteropServices;
 
 namespace Platform.Windows;
 
-/// <summary>A power scheme by its id and the name Control Panel shows.</summary>
-public sealed record PowerPlan(Guid Id, string Name);
+/// <summary>A power scheme by the name Control Panel shows.</summary>
+public sealed record PowerPlan(string Name);
 
 /// <summary>The active power scheme through powrprof.</summary>
 public static class PowerPlans
@@ -22,12 +22,12 @@ public static class PowerPlans
             uint size = 0;
             if (PowerReadFriendlyName(IntPtr.Zero, ref id, IntPtr.Zero, IntPtr.Zero, null, ref size) != 0 || size == 0)
             {
-                return new PowerPlan(id, id.ToString());
+                return new PowerPlan(id.ToString());
             }
             var buffer = new byte[size];
             return PowerReadFriendlyName(IntPtr.Zero, ref id, IntPtr.Zero, IntPtr.Zero, buffer, ref size) == 0
-                ? new PowerPlan(id, System.Text.Encoding.Unicode.GetString(buffer, 0, (int)size).TrimEnd('\0'))
-                : new PowerPlan(id, id.ToString());
+                ? new PowerPlan(System.Text.Encoding.Unicode.GetString(buffer, 0, (int)size).TrimEnd('\0'))
+                : new PowerPlan(id.ToString());
         }
         finally
         {

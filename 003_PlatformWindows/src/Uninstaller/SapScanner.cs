@@ -11,7 +11,8 @@ namespace Platform.Windows.Uninstaller;
 /// Installer products and uninstall entries of that family, their services and folders, SQL Server's
 /// own registry records, installer-key permissions (on request), listeners on the ports SAP uses,
 /// driver versions, the last SQL setup log and the restart markers. It never connects to a
-/// database, so <see cref="SapEvidence.LiveDbs"/> stays empty.
+/// database, so <see cref="SapEvidence.LiveDbs"/> stays empty; no rule reads
+/// <see cref="SapEvidence.ExcludedPortRanges"/>, so it is not collected.
 /// </summary>
 public static partial class SapScanner
 {
@@ -28,7 +29,7 @@ public static partial class SapScanner
     [GeneratedRegex(@"^(master|mastlog|model|modellog|model_msdbdata|model_msdblog|model_replicatedmaster|model_replicatedmasterlog|msdbdata|msdblog|tempdb|templog|temp\d+|mssqlsystemresource)\.", RegexOptions.IgnoreCase)]
     private static partial Regex SystemDatabase();
 
-    private static readonly string[] DriverDlls = ["msodbcsql17.dll", "msodbcsql18.dll", "msoledbsql.dll", "msoledbsql19.dll", "sqlncli11.dll"];
+    private static readonly string[] DriverDlls = ["msodbcsql18.dll"];
 
     public static Task<SapEvidence> ScanAsync(bool includeAcl, IProgress<string>? progress, CancellationToken ct) => Task.Run(() =>
     {
@@ -92,7 +93,7 @@ public static partial class SapScanner
         var ports = new List<SapPort>();
         foreach (var (port, pid) in TcpListeners.Read().Distinct())
         {
-            if (port is not (443 or 1433 or (>= 40000 and <= 40099)))
+            if (port is not (443 or (>= 40000 and <= 40099)))
             {
                 continue;
             }
@@ -109,7 +110,6 @@ public static partial class SapScanner
             var service = allServices.Where(s => s.Pid == pid && pid != 0).Select(s => s.Name).FirstOrDefault();
             ports.Add(new SapPort(port, pid, process, service!));
         }
-        var excluded = ExcludedPortRanges(ct);
 
         progress?.Report("Reading drivers and the last SQL setup…");
         var (setupResult, features, orphan) = LastSetup(ct);
@@ -159,7 +159,7 @@ public static partial class SapScanner
             AclUnreadableTop: aclTop,
             AclUnreadableSub: aclSub,
             Ports: ports,
-            ExcludedPortRanges: excluded,
+            ExcludedPortRanges: [],
             UserDbFiles: databases,
             LiveDbs: [],
             SetupResult: setupResult!,
@@ -376,18 +376,6 @@ public static partial class SapScanner
             }
         }
         return (keys, top, sub);
-    }
-
-    /// <summary>TCP port ranges Windows reserves (Hyper-V, WinNAT), as "start-end".</summary>
-    private static List<string> ExcludedPortRanges(CancellationToken ct)
-    {
-        var output = Run(Path.Combine(Environment.SystemDirectory, "netsh.exe"),
-            ["interface", "ipv4", "show", "excludedportrange", "protocol=tcp"], ct);
-        return output.Split('\n')
-            .Select(line => line.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-            .Where(parts => parts.Length >= 2 && int.TryParse(parts[0], out _) && int.TryParse(parts[1], out _))
-            .Select(parts => $"{parts[0]}-{parts[1]}")
-            .ToList();
     }
 
     /// <summary>

@@ -27,7 +27,6 @@ public static class DuplicateFinder
         IProgress<int>? percent, CancellationToken ct)
     {
         var candidates = files.Where(f => f.SizeBytes >= minBytes)
-            .GroupBy(f => f.FullPath, StringComparer.OrdinalIgnoreCase).Select(g => g.First())
             .GroupBy(f => f.SizeBytes)
             .Where(g => g.Count() > 1)
             .ToList();

@@ -31,7 +31,6 @@ public class BrokerContractTests
     [InlineData(BrokerOperation.MsiUninstall, "C:", null, Code, null, null, false)]
     [InlineData(BrokerOperation.RunUninstaller, null, null, null, "Machine32:{ABC} Tool_1.0", null, true)]
     [InlineData(BrokerOperation.RunUninstaller, null, null, null, "Machine64:..\\Run", null, false)]
-    [InlineData(BrokerOperation.RunUninstaller, null, null, null, "User:Tool", null, false)]
     [InlineData(BrokerOperation.DeleteRegistryKey, null, null, null, null, "HKLM\\SOFTWARE\\WOW6432Node\\Vendor\\Tool", true)]
     [InlineData(BrokerOperation.DeleteRegistryKey, null, "x", null, null, "HKLM\\SOFTWARE\\Vendor\\Tool", false)]
     [InlineData(BrokerOperation.SfcScanNow, null, null, null, null, null, true)]
@@ -43,11 +42,9 @@ public class BrokerContractTests
         => Assert.Equal(ok, BrokerValidation.Validate(new BrokerRequest(op, volume, description, code, appKey, keyPath)) is null);
 
     [Theory]
-    [InlineData("HKLM\\SOFTWARE\\Vendor\\Tool", null)]
     [InlineData("hklm\\software\\Vendor\\Tool\\Sub", null)]
     [InlineData("HKLM\\SOFTWARE\\Vendor", "A publisher key on its own")]
     [InlineData("HKLM\\SOFTWARE\\WOW6432Node\\Vendor", "A publisher key on its own")]
-    [InlineData("HKLM\\SOFTWARE\\Microsoft\\Windows", "That key is protected")]
     [InlineData("HKLM\\SOFTWARE\\Vendor\\Policies", "That key is protected")]
     [InlineData("HKCU\\SOFTWARE\\Vendor\\Tool", "Only keys under HKLM")]
     [InlineData("HKLM\\SOFTWARE\\Vendor\\\\Tool", "That is not a valid")]

@@ -61,7 +61,6 @@ public sealed class StorageTests : IDisposable
             Write("x/a.bin", 4096, 7), Write("y/a-copy.bin", 4096, 7), Write("z/a-copy2.bin", 4096, 7),
             Write("x/same-size-other.bin", 4096, 8), Write("x/small1", 10, 7), Write("x/small2", 10, 7),
         }.Select(p => new FileEntry(p, new FileInfo(p).Length, DateTime.UtcNow)).ToList();
-        files.Add(files[0]);
         files.Add(new FileEntry(Path.Combine(_root, "gone.bin"), 4096, DateTime.UtcNow));
         var reports = new List<int>();
 

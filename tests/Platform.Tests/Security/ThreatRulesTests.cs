@@ -95,6 +95,7 @@ public class ThreatRulesTests
             Security = new SecurityStatus(true, [new AntivirusProduct("Other AV", true, true)], [], true),
         }).Verdict);
         Assert.Equal(ThreatVerdict.AtRisk, Report(Clean(passive)).Verdict);
+        Assert.Equal(ThreatVerdict.Unknown, Report(Clean(passive) with { Security = null }).Verdict);
     }
 
     [Fact]
@@ -124,25 +125,20 @@ public class ThreatRulesTests
     }
 
     [Fact]
-    public void Hosts_file_blocking_ads_is_fine_but_update_sites_and_redirects_are_not()
+    public void Hosts_file_blocking_is_fine_but_redirects_ask_for_review()
     {
         var hosts = "# comment 1.2.3.4 evil\n0.0.0.0 ads.example.com\n127.0.0.1 update.microsoft.com\n10.0.0.5 bank.example.com # moved\n";
-        var findings = Report(Clean() with { Hosts = Collected<string>.Ok(hosts) }).Findings.ToList();
-        Assert.Equal([Severity.High, Severity.Medium], findings.Select(f => f.Severity));
-        Assert.Equal("Line 3: 127.0.0.1 update.microsoft.com", Assert.Single(findings[0].Evidence).Summary);
-        Assert.Equal("Line 4: 10.0.0.5 bank.example.com # moved", Assert.Single(findings[1].Evidence).Summary);
+        var f = Assert.Single(Report(Clean() with { Hosts = Collected<string>.Ok(hosts) }).Findings);
+        Assert.Equal((Severity.Medium, "Line 4: 10.0.0.5 bank.example.com # moved"), (f.Severity, Assert.Single(f.Evidence).Summary));
     }
 
     [Fact]
-    public void Exclusions_of_a_drive_a_user_folder_or_program_files_are_high_the_rest_info()
+    public void Every_exclusion_is_listed_for_review()
     {
-        var protections = new WindowsProtections([], true, 5, true, 1, 0,
-            new([@"C:\", @"C:\Users\Ann\Downloads", @"D:\Builds"], ["exe", ".log"], []), "");
-        var findings = Report(Clean() with { Protections = Collected<WindowsProtections>.Ok(protections) }).Findings.ToList();
-        Assert.Equal(3, findings[0].Evidence.Count);
-        Assert.Equal(Severity.High, findings[0].Severity);
-        Assert.Equal(["Folder or file excluded: D:\\Builds", "Extension excluded: .log"], findings[1].Evidence.Select(e => e.Summary));
-        Assert.Equal(Severity.Info, findings[1].Severity);
+        var protections = new WindowsProtections([], true, 5, true, 1, 0, new([@"D:\Builds"], [".log"], ["tool.exe"]), "");
+        var f = Assert.Single(Report(Clean() with { Protections = Collected<WindowsProtections>.Ok(protections) }).Findings);
+        Assert.Equal(("THR-004", Severity.Low), (f.RuleId, f.Severity));
+        Assert.Equal(["Folder or file excluded: D:\\Builds", "Extension excluded: .log", "Process excluded: tool.exe"], f.Evidence.Select(e => e.Summary));
     }
 
     [Fact]

@@ -28,7 +28,7 @@ public sealed record ProgramFacts(
         var cmd = app.Uninstall;
         return cmd.Kind switch
         {
-            UninstallKind.Unparseable => "The recorded uninstall command cannot be run without a shell.",
+            UninstallKind.Unparseable => "The recorded uninstall command cannot be read, so it is never run.",
             UninstallKind.Executable when cmd.Executable is { } exe && Path.IsPathRooted(exe) && !fileExists(exe)
                 => "The uninstall program is missing: " + exe,
             _ => null,
