@@ -178,7 +178,7 @@ public sealed partial class ThreatCheckViewModel : ObservableObject
     public ObservableCollection<string> Notes { get; } = [];
 
     /// <summary>
-    /// Counts warnings and everything more severe; with no result yet the count is 0.
+    /// Counts findings above Info; with no result yet the count is 0.
     /// </summary>
     public int SeriousCount => LastResult?.Report.Findings.Count(f => f.Severity >= Severity.Low) ?? 0;
 
