@@ -80,7 +80,7 @@ public sealed class ThreatCheckService(SignatureVerifier verifier)
         IReadOnlyList<StartupItem> items;
         try
         {
-            items = await new StartupInventory(verifier).ReadAsync(ct);
+            items = await new StartupInventory(verifier).ReadAsync(ct).ConfigureAwait(false);
         }
         catch (Exception e) when (e is SecurityException or UnauthorizedAccessException or IOException)
         {

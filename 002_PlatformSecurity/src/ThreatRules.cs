@@ -121,7 +121,8 @@ public static class ThreatRules
         if (p.SmartScreenEnabled == false)
             found.Add(Make(id, Severity.Low, Certainty.Confirmed, "SmartScreen is off",
                 "Windows does not warn before unknown downloaded programs run.",
-                [new(EvidenceKind.Registry, @"HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer", "SmartScreenEnabled = Off", now)], OpenWindowsSecurity));
+                [new(EvidenceKind.Registry, @"HKLM\SOFTWARE\Policies\Microsoft\Windows\System, else HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer",
+                    "EnableSmartScreen = 0 (policy), else SmartScreenEnabled = Off", now)], OpenWindowsSecurity));
         return Result(id, name, found);
     }
 
@@ -130,6 +131,8 @@ public static class ThreatRules
         const string id = "THR-004", name = "Microsoft Defender settings and exclusions";
         if (i.Protections?.Value is not { } p)
             return NotRun(id, name, i.Protections?.Error);
+        if (p.PuaProtection is null && p.Exclusions is null)
+            return NotRun(id, name, p.ExclusionsNote);
         const string source = "WMI MSFT_MpPreference";
         List<Finding> found = [];
         if (p.PuaProtection == 0)
@@ -188,8 +191,8 @@ public static class ThreatRules
         if (i.Running.Value is not { } list)
             return NotRun(id, name, i.Running.Error);
         List<Finding> found = [];
-        // One finding per program file, however many copies of it run.
-        foreach (var g in list.Where(p => p.Path is not null).GroupBy(p => p.Path!, StringComparer.OrdinalIgnoreCase))
+        // One finding per program file, however many copies of it run; the app itself is left out.
+        foreach (var g in list.Where(p => p.Path is not null && !p.IsOwnProcess).GroupBy(p => p.Path!, StringComparer.OrdinalIgnoreCase))
         {
             var first = g.First();
             if (Weigh(first.Signature.State, first.Signature.Tampered, i.Environment.RiskOf(g.Key)) is not { } w)

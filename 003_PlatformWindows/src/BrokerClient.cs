@@ -245,10 +245,9 @@ public sealed class BrokerClient : IDisposable
 
     private void Reset()
     {
-        // Reader and writer both wrap the pipe; the pipe is disposed last and every field nulled,
-        // so calling Reset twice is harmless.
-        _reader?.Dispose();
-        _writer?.Dispose();
+        // Reader and writer both wrap the pipe, so only the pipe is disposed: disposing the writer
+        // would flush into a closed pipe and throw. Every field is nulled, so calling Reset twice
+        // is harmless.
         _pipe?.Dispose();
         _reader = null;
         _writer = null;

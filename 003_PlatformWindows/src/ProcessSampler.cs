@@ -216,7 +216,7 @@ public sealed class ProcessSampler : IDisposable
             for (var i = 0; i < count; i++)
             {
                 var item = items[i];
-                if (item.Value.CStatus != 0)
+                if (item.Value.CStatus > 1)
                 {
                     continue;
                 }
@@ -277,7 +277,7 @@ public sealed class ProcessSampler : IDisposable
 
     private static double? Value(IntPtr counter) =>
         counter != IntPtr.Zero && PdhGetFormattedCounterValue(counter, PDH_FMT_DOUBLE, out _, out var value) == 0
-            && value.CStatus == 0 ? value.Double : null;
+            && value.CStatus <= 1 ? value.Double : null;
 
     #region Native
 

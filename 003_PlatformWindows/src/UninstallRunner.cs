@@ -159,8 +159,8 @@ public sealed class UninstallRunner
     public async Task<bool> IsGoneAsync(InstalledApp app, CancellationToken ct)
     {
         var r = app.Source == AppSource.Store
-            ? await _discovery.DiscoverStoreAsync(includeSystemComponents: true, ct)
-            : await _discovery.DiscoverDesktopAsync(includeSystemComponents: true, ct);
+            ? await _discovery.DiscoverStoreAsync(includeSystemComponents: false, ct)
+            : await _discovery.DiscoverDesktopAsync(includeSystemComponents: false, ct);
 
         // A match on key alone, ignoring case, is enough to count the app as still installed; an
         // empty list means gone.

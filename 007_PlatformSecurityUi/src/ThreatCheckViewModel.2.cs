@@ -186,7 +186,8 @@ public sealed partial class ThreatCheckViewModel : ObservableObject
     {
         ThreatVerdict.Protected => AreaStatus.NoIssuesFound,
         ThreatVerdict.Unknown => AreaStatus.NeedsAttention,
-        ThreatVerdict.Review or ThreatVerdict.AtRisk => r.Findings.Any(f => f.Severity == Severity.Critical) ? AreaStatus.Critical : AreaStatus.MinorIssues,
+        ThreatVerdict.Review => AreaStatus.MinorIssues,
+        ThreatVerdict.AtRisk => r.Findings.Any(f => f.Severity == Severity.Critical) ? AreaStatus.Critical : AreaStatus.NeedsAttention,
         _ => AreaStatus.InsufficientData
     };
 

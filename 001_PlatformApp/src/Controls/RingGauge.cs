@@ -1,4 +1,5 @@
 using System.Windows;
+using System.Windows.Documents;
 using System.Windows.Media;
 
 namespace Platform.App.Controls;
@@ -48,10 +49,11 @@ public sealed class RingGauge : FrameworkElement
     public string CenterText { get => (string)GetValue(CenterTextProperty); set => SetValue(CenterTextProperty, value); }
 
     /// <summary>
-    /// The center text brush. It inherits, so a brush set on an ancestor follows through.
+    /// The center text brush. It is TextElement.Foreground, so the foreground set on an ancestor
+    /// follows through, as it does for text.
     /// </summary>
     public static readonly DependencyProperty ForegroundProperty =
-        DependencyProperty.Register(nameof(Foreground), typeof(Brush), typeof(RingGauge),
+        TextElement.ForegroundProperty.AddOwner(typeof(RingGauge),
             new FrameworkPropertyMetadata(SystemColors.ControlTextBrush,
                 FrameworkPropertyMetadataOptions.AffectsRender | FrameworkPropertyMetadataOptions.Inherits));
 

@@ -71,15 +71,15 @@ public class SoftwareTests
     }
 
     [Fact]
-    public void Program_facts_flag_a_missing_uninstaller_but_never_a_store_app()
+    public void Program_facts_flag_a_missing_unreadable_or_absent_uninstaller()
     {
         var app = App(uninstall: "\"/opt/Vendor Tool/unins000.exe\"") with { EstimatedSizeBytes = 10 };
         var facts = ProgramFacts.From(app, _ => false);
         Assert.Equal(new ProgramFacts(10, SizeSource.Installer, null, LastUsedSource.Unknown, "The uninstall program is missing: /opt/Vendor Tool/unins000.exe"), facts);
         Assert.Null(ProgramFacts.From(app, _ => true).BrokenReason);
         Assert.NotNull(ProgramFacts.From(App(uninstall: "a.exe > log"), _ => true).BrokenReason);
-        Assert.Null(ProgramFacts.From(App(source: AppSource.Store), _ => false).BrokenReason);
-        Assert.Equal(SizeSource.Unknown, ProgramFacts.From(App(), _ => true).SizeSource);
+        var none = ProgramFacts.From(App(), _ => true);
+        Assert.Equal((SizeSource.Unknown, "The installer recorded no uninstall command."), (none.SizeSource, none.BrokenReason));
     }
 
     [Fact]
@@ -141,6 +141,10 @@ public class SoftwareTests
         var moderate = LeftoverRules.Evaluate(inputs, ScanLevel.Moderate).Except(safe).ToList();
         Assert.Equal([@"C:\Users\me\AppData\Roaming\Vendor Tool", "VTSvc", @"\Vendor\Update"], moderate.Select(c => c.Target));
         Assert.Equal(UConfidence.Medium, moderate[0].Confidence);
+        // A task's raw action holds environment variables until it is expanded.
+        Environment.SetEnvironmentVariable("WIP_TEST_VENDOR", @"C:\Program Files\Vendor Tool");
+        var expanded = inputs with { Tasks = [new TaskFact(@"\Vendor\Check", @"%WIP_TEST_VENDOR%\check.exe")] };
+        Assert.Contains(LeftoverRules.Evaluate(expanded, ScanLevel.Moderate), c => c.Target == @"\Vendor\Check");
 
         var advanced = LeftoverRules.Evaluate(inputs, ScanLevel.Advanced).Except(safe).Except(moderate);
         Assert.Equal((LeftoverKind.RegistryValue, @"HKCU\Software\Foo\Path", RemovalRoute.HelperVmPending),

@@ -54,7 +54,7 @@ public class FixAndReputationTests
         var vm = new ThreatCheckViewModel(new Host(), new SecuritySettings());
         vm.Show(await ThreatCheckService.AssembleAsync(inputs, ["a note"], null, Now, CancellationToken.None));
         Assert.Equal([Severity.High, Severity.Info], vm.Findings.Select(f => f.Severity));
-        Assert.Equal((AreaStatus.MinorIssues, "Action needed", 1), (vm.VerdictStatus, vm.Headline, vm.SeriousCount));
+        Assert.Equal((AreaStatus.NeedsAttention, "Action needed", 1), (vm.VerdictStatus, vm.Headline, vm.SeriousCount));
         Assert.Equal(["startup:RunHkcu:Updater", "quarantine:" + Tmp + "upd.exe"], vm.Fixes.Select(f => f.Candidate.Id));
         Assert.Equal(["a note"], vm.Notes);
         Assert.Equal("1 finding", vm.Checks.Single(c => c.Check.CheckId == "THR-006").OutcomeText);

@@ -55,7 +55,7 @@ public class ThreatRulesTests
     {
         var report = Report(Clean(Collected<DefenderStatus>.Ok(Defender(realTime: false))));
         Assert.Equal(ThreatVerdict.AtRisk, report.Verdict);
-        Assert.Equal(AreaStatus.MinorIssues, ThreatCheckViewModel.StatusOf(report));
+        Assert.Equal(AreaStatus.NeedsAttention, ThreatCheckViewModel.StatusOf(report));
     }
 
     [Fact]
@@ -122,6 +122,11 @@ public class ThreatRulesTests
             ["Tmp"] = Severity.High, ["Prof"] = Severity.Medium, ["Bin"] = Severity.High, ["Broken"] = Severity.High,
         }, bySeverity);
         Assert.All(report.Findings, f => Assert.Contains(f.Title.Split('"')[1], f.Evidence[0].Summary));
+        // Running programs are weighed the same way, except the app's own process.
+        ProcessIdentity Run(int pid, string file, bool own) => new(pid, file, @"C:\Users\Ann\Downloads\" + file,
+            new SignatureInfo(SignatureState.Unsigned, null, false), 1, own, false);
+        var running = Report(Clean() with { Running = Collected<IReadOnlyList<ProcessIdentity>>.Ok([Run(1, "app.exe", true), Run(2, "x.exe", false)]) });
+        Assert.EndsWith(@"x.exe (PID 2, unsigned)", Assert.Single(running.Findings).Evidence[0].Summary);
     }
 
     [Fact]
@@ -142,11 +147,13 @@ public class ThreatRulesTests
     }
 
     [Fact]
-    public void Unread_exclusions_keep_their_reason_on_a_passed_check()
+    public void Unread_exclusions_keep_their_reason_on_a_passed_check_and_unread_preferences_do_not_run()
     {
         var protections = new WindowsProtections([], true, 5, true, 1, 0, null, ProtectionsReader.NeedsAdmin);
         var check = Report(Clean() with { Protections = Collected<WindowsProtections>.Ok(protections) }).Checks[3];
         Assert.Equal((CheckOutcome.Pass, ProtectionsReader.NeedsAdmin), (check.Outcome, check.Reason));
+        check = Report(Clean() with { Protections = Collected<WindowsProtections>.Ok(protections with { PuaProtection = null }) }).Checks[3];
+        Assert.Equal((CheckOutcome.NotRun, ProtectionsReader.NeedsAdmin), (check.Outcome, check.Reason));
     }
 
     [Fact]

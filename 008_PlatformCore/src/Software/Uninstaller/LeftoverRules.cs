@@ -74,11 +74,11 @@ public static class LeftoverRules
 
         if (install != null)
         {
-            foreach (var s in inputs.Services.Where(s => Mentions(s.ImagePath, install)))
+            foreach (var s in inputs.Services.Where(s => Footprints.IsInside(Footprints.CommandTarget(s.ImagePath)!, install)))
                 found.Add(new LeftoverCandidate(LeftoverKind.Service, s.Name, LeftoverConfidence.High,
                     "A service that runs from the program's folder.", $"{s.Display}: {s.ImagePath} ({s.StartMode})",
                     null, ScanLevel.Moderate, RemovalRoute.HelperVmPending));
-            foreach (var t in inputs.Tasks.Where(t => Mentions(t.Action, install)))
+            foreach (var t in inputs.Tasks.Where(t => Footprints.IsInside(Footprints.CommandTarget(t.Action)!, install)))
                 found.Add(new LeftoverCandidate(LeftoverKind.ScheduledTask, t.Path, LeftoverConfidence.High,
                     "A scheduled task that runs from the program's folder.", t.Action,
                     null, ScanLevel.Moderate, RemovalRoute.HelperVmPending));

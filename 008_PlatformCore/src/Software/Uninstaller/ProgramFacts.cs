@@ -20,14 +20,13 @@ public sealed record ProgramFacts(
             app.EstimatedSizeBytes.HasValue ? SizeSource.Installer : SizeSource.Unknown,
             null, LastUsedSource.Unknown, BrokenReasonOf(app, fileExists));
 
-    // Store packages are removed by package name, so they never have a broken command.
+    // Store packages are removed by package name (StorePackage), so they never have a broken command.
     private static string? BrokenReasonOf(InstalledApp app, Func<string, bool> fileExists)
     {
-        if (app.Source == AppSource.Store)
-            return null;
         var cmd = app.Uninstall;
         return cmd.Kind switch
         {
+            UninstallKind.None => "The installer recorded no uninstall command.",
             UninstallKind.Unparseable => "The recorded uninstall command cannot be read, so it is never run.",
             UninstallKind.Executable when cmd.Executable is { } exe && Path.IsPathRooted(exe) && !fileExists(exe)
                 => "The uninstall program is missing: " + exe,
