@@ -60,9 +60,7 @@ public sealed class SecurityKeyStore
 
     /// <summary>Whether a key is saved, and how it is kept.</summary>
     public string Describe() => File.Exists(_path)
-        ? _protector is DpapiKeyProtector
-            ? "An API key is saved, encrypted so that only your Windows account on this PC can read it."
-            : "An API key is saved, encrypted."
+        ? "An API key is saved, encrypted so that only your Windows account on this PC can read it."
         : "No API key is saved.";
 
     private static bool LooksLikeKey(string key)

@@ -26,8 +26,7 @@ public static class Wmi
                 }
             }
         }
-        catch (Exception ex) when (ex is ManagementException or COMException or UnauthorizedAccessException
-            or PlatformNotSupportedException)
+        catch (Exception ex) when (ex is ManagementException or COMException or UnauthorizedAccessException)
         {
             gaps.Add($"{scope}: {ex.Message}");
         }

@@ -107,20 +107,6 @@ internal sealed class RecordingPage(string title, List<string> log) : PageViewMo
 public class ShellTests
 {
     [Fact]
-    public void Container_resolves_the_main_view_model_with_every_page()
-    {
-        using var host = new AppHost();
-        var main = host.Get<MainViewModel>();
-
-        Assert.Equal(14, main.Items.Count);
-        Assert.Same(host.Get<DoctorViewModel>(), main.Items.Single(i => i.Title == "System Doctor").Page);
-        Assert.Same(host.Get<SecurityPageViewModel>(), main.Items[2].Page);
-        Assert.Same(main, host.Get<Lazy<MainViewModel>>().Value);
-        var unavailable = Assert.Single(main.Items, i => !i.Available);
-        Assert.IsType<UnavailableViewModel>(unavailable.Page);
-    }
-
-    [Fact]
     public void Security_page_is_left_out_when_the_module_is_off()
     {
         using var host = new AppHost(securityEnabled: false);

@@ -19,12 +19,12 @@ public class LicenseTests
         Ed25519.GeneratePublicKey(_secret, 0, _public, 0);
     }
 
-    string Key(string json, string prefix = LicenseKey.Prefix)
+    string Key(string json)
     {
         var payload = Encoding.UTF8.GetBytes(json);
         var sig = new byte[Ed25519.SignatureSize];
         Ed25519.Sign(_secret, 0, payload, 0, payload.Length, sig, 0);
-        return prefix + Base64Url.EncodeToString(payload) + "." + Base64Url.EncodeToString(sig);
+        return LicenseKey.Prefix + Base64Url.EncodeToString(payload) + "." + Base64Url.EncodeToString(sig);
     }
 
     LicenseCheck Check(string? key) => LicenseKey.Check(key, _public, Today);

@@ -89,9 +89,11 @@ public class SoftwareTests
         {
             [@"C:\Program Files"] = [],
             ["/data/Roaming"] = ["/data/Roaming/Vendor Tool (x64)", "/data/Roaming/Vendor", "/data/Roaming/Other", "/data/Roaming/Shared"],
+            // Named like the app, but another program still lives inside it.
+            ["/data/Local"] = ["/data/Local/Vendor Tool"],
         };
         var found = LeftoverScanner.Find(App(), dirs.Keys, @"C:\Windows", d => true, d => dirs[d],
-            otherAppFolders: ["/data/Roaming/Shared/Sub"]);
+            otherAppFolders: [@"/data/Local/Vendor Tool\Other App"]);
         Assert.Equal([(Path.GetFullPath(@"C:\Program Files\Vendor Tool"), SConfidence.High), ("/data/Roaming/Vendor Tool (x64)", SConfidence.Medium)],
             found.Select(l => (l.Path, l.Confidence)));
         // The install folder is only offered below a root, and never inside the Windows folder.

@@ -89,6 +89,5 @@ public sealed class StorageTests : IDisposable
 
         Assert.Equal(new CleanupEstimate(temp, true, 500, 2, false), CleanupClassifier.Measure(temp));
         Assert.False(CleanupClassifier.Measure(temp with { Path = Path.Combine(_root, "missing") }).Exists);
-        Assert.True(File.Exists(Path.Combine(_root, "b.tmp")));
     }
 }

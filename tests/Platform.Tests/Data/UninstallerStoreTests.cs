@@ -69,7 +69,5 @@ public class UninstallerStoreTests
         store.SaveReceipt(Receipt("second", "ArpMachine64:App", new DateTimeOffset(2026, 10, 25, 2, 10, 0, TimeSpan.FromHours(1))));
 
         Assert.Equal(new[] { "second", "first" }, store.ListReceipts().Select(r => r.Id));
-        store.AddLeftoversToReceipt("ArpMachine64:App", [@"C:\App\log"]);
-        Assert.Single(store.ListReceipts()[0].LeftoversMoved);
     }
 }

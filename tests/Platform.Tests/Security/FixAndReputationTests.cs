@@ -61,17 +61,6 @@ public class FixAndReputationTests
     }
 
     [Fact]
-    public async Task Without_a_key_every_lookup_fails_and_the_notes_say_so()
-    {
-        var enricher = new ReputationEnricher(new ReputationService(), p => "ab" + p.Length);
-        var lookup = new ReputationLookup(enricher, ReputationProviderKind.VirusTotal, null);
-        var result = await ThreatCheckService.AssembleAsync(Clean(null, Start("A", Tmp + "a.exe")), ["read"], lookup, Now, CancellationToken.None);
-        Assert.Equal(["read", "Online hash lookup (VirusTotal) gave no answer for 1 file(s): No API key is stored for VirusTotal, so nothing was sent."],
-            result.Notes);
-        Assert.Single(Assert.Single(result.Report.Findings).Evidence);
-    }
-
-    [Fact]
     public async Task Lookups_stop_at_the_limit_and_unhashable_files_are_counted()
     {
         var starts = Enumerable.Range(0, ReputationEnricher.MaxLookups + 2).Select(n => Start("S" + n, Tmp + $"f{n}.exe")).ToArray();

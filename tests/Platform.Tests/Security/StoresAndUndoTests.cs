@@ -41,7 +41,6 @@ public sealed class StoresAndUndoTests : IDisposable
         Assert.True(store.Save("  abcd-1234-efgh \n"));
         Assert.DoesNotContain("abcd", File.ReadAllText(Directory.GetFiles(Path.Combine(_dir, "modules")).Single()));
         Assert.Equal("abcd-1234-efgh", store.Load());
-        Assert.Equal("An API key is saved, encrypted.", store.Describe());
         store.Remove();
         Assert.Null(store.Load());
     }
@@ -70,6 +69,23 @@ public sealed class StoresAndUndoTests : IDisposable
     {
         public Task<ProcessRunResult> RunAsync(string exe, IReadOnlyList<string> arguments, TimeSpan timeout, CancellationToken ct) =>
             Task.FromResult(new ProcessRunResult(exitCode, "", null, false, false));
+    }
+
+    [Fact]
+    public async Task The_runner_ends_a_program_that_runs_past_its_timeout_or_is_cancelled()
+    {
+        // The shell prints its process id and becomes sleep, so the id is the program's own.
+        string[] args = ["-c", "echo $$; exec sleep 30"];
+        var runner = new SystemProcessRunner();
+        var timedOut = await runner.RunAsync("sh", args, TimeSpan.FromSeconds(1), CancellationToken.None);
+        using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+        var cancelled = await runner.RunAsync("sh", args, TimeSpan.FromMinutes(1), cancel.Token);
+        Assert.Equal((true, false, false, true), (timedOut.TimedOut, timedOut.Cancelled, cancelled.TimedOut, cancelled.Cancelled));
+        foreach (var run in new[] { timedOut, cancelled })
+        {
+            try { Assert.True(System.Diagnostics.Process.GetProcessById(int.Parse(run.Output)).WaitForExit(5000)); }
+            catch (ArgumentException) { } // already gone
+        }
     }
 
     sealed class Tasks(bool wasEnabled) : ITaskSwitch

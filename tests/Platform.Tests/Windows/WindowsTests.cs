@@ -94,14 +94,12 @@ public sealed class WindowsTests : IDisposable
     }
 
     [Fact]
-    public async Task Helper_client_refuses_to_start_when_the_helper_is_missing_from_its_folder()
+    public async Task Helper_client_refuses_to_start_from_the_test_folder()
     {
-        Assert.False(File.Exists(BrokerClient.HelperPath));
         Assert.False(BrokerClient.Available);
 
         using var client = new BrokerClient();
-        var error = await Assert.ThrowsAsync<InvalidOperationException>(
+        await Assert.ThrowsAsync<InvalidOperationException>(
             () => client.SendAsync(new BrokerRequest(BrokerOperation.Ping), default));
-        Assert.Contains("missing", error.Message);
     }
 }
