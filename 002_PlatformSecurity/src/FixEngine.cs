@@ -241,8 +241,8 @@ public sealed class FixEngine
         { Write(rec); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
-            // Re-enables unconditionally, even if the task was already disabled before the fix.
-            await _tasks.EnableAsync(c.Target ?? "", CancellationToken.None);
+            // Re-enabled only when it was enabled before the fix, as undo does.
+            if (done.WasEnabled) await _tasks.EnableAsync(c.Target ?? "", CancellationToken.None);
             return new FixResult(false, "The undo record could not be saved, so the change was reverted: " + e.Message);
         }
         return new FixResult(true,

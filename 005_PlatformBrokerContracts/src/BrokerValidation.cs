@@ -51,10 +51,12 @@ public static partial class BrokerValidation
             case BrokerOperation.ChkdskScan:
                 if (r.Volume is null || !VolumePattern().IsMatch(r.Volume))
                     return "Volume must be a drive letter like C:.";
+                if (r.Description is not null) return "This operation takes only a volume.";
                 break;
             case BrokerOperation.CreateRestorePoint:
                 if (r.Description is null || !DescriptionPattern().IsMatch(r.Description))
                     return "Description must be 1-64 letters, digits, spaces or . _ ( ) - :";
+                if (r.Volume is not null) return "This operation takes only a description.";
                 break;
             case BrokerOperation.MsiUninstall:
                 if (r.ProductCode is null || !GuidPattern().IsMatch(r.ProductCode))

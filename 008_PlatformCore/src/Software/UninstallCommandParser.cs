@@ -51,6 +51,9 @@ public static partial class UninstallCommandParser
             int ws = s.IndexOf(' ');
             // Prefer cutting at a path boundary before whitespace when one exists with an extension.
             int exe = s.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
+            // A batch or cmd file before the first space is the program, even when a later argument ends in ".exe".
+            if (ws > 0 && (s[..ws].EndsWith(".bat", StringComparison.OrdinalIgnoreCase) || s[..ws].EndsWith(".cmd", StringComparison.OrdinalIgnoreCase)))
+                exe = -1;
             if (exe >= 0)
             {
                 program = s[..(exe + 4)];

@@ -107,4 +107,21 @@ public class ParsingTests
         Assert.Equal([("H08", SapSeverity.High), ("H14", SapSeverity.Medium)], SapRules.Evaluate(e).Select(x => (x.Check, x.Severity)));
         Assert.StartsWith("H09 installer ACL scan: not run", SapRules.NotRun(e)[3]);
     }
+
+    [Fact]
+    public void Sap_handoff_script_keeps_each_database_name_inside_its_comment_line()
+    {
+        var e = SapEvidenceReader.Parse("""{"Computer":"B1","LiveUserDatabases":[{"Name":"Sales\r\n2024"}]}""");
+        var script = SapScriptHandoff.Build(e, DateTimeOffset.Now);
+        Assert.Contains(@"-- BACKUP DATABASE [Sales2024] TO DISK = N'D:\SQLBackups\Sales__2024.bak' WITH CHECKSUM, COMPRESSION, INIT;", script);
+        Assert.DoesNotContain(script.Split(Environment.NewLine), l => l.StartsWith("2024"));
+    }
+
+    [Fact]
+    public void Registry_key_paths_take_any_name_character_but_a_backslash()
+    {
+        Assert.True(Platform.Core.RegistryTools.RegistryPaths.IsValidKey(@"HKCR\*\shellex"));
+        Assert.True(Platform.Core.RegistryTools.RegistryPaths.IsValidKey(@"HKCU\Software\Vendor/Tool\"));
+        Assert.False(Platform.Core.RegistryTools.RegistryPaths.IsValidKey(@"Software\Vendor"));
+    }
 }

@@ -40,8 +40,9 @@ public static class SapScriptHandoff
         // Capped at 40 databases to keep the script readable; the rest appear in the step 1 query.
         foreach (var db in e.LiveDbs.Take(40))
         {
-            // Doubling ']' keeps a database name inside its bracketed identifier.
-            var safe = db.Name.Replace("]", "]]");
+            // Doubling ']' keeps a database name inside its bracketed identifier, and line breaks are
+            // stripped so the name cannot end the comment line.
+            var safe = db.Name.Replace("]", "]]").Replace("\r", "").Replace("\n", "");
             // The file name uses a separately sanitised name, since brackets and quotes are not
             // valid for a path.
             sb.AppendLine($"-- BACKUP DATABASE [{safe}] TO DISK = N'D:\\SQLBackups\\{SafeFile(db.Name)}.bak' WITH CHECKSUM, COMPRESSION, INIT;");
