@@ -65,7 +65,7 @@ public static class AppIconService
 
             if (!string.IsNullOrWhiteSpace(app.InstallLocation)
                 && app.InstallLocation.IndexOfAny(System.IO.Path.GetInvalidPathChars()) < 0
-                && Directory.Exists(app.InstallLocation))
+                && Directory.Exists(app.InstallLocation.Trim('"')))
             {
                 // First .exe that isn't the vendor's uninstaller.
                 var exe = ((Directory.GetFiles(app.InstallLocation.Trim('"'), "*.exe", System.IO.SearchOption.TopDirectoryOnly) ?? System.Array.Empty<string>()).Where(

@@ -30,9 +30,10 @@ public static class ErrorLog
                 File.AppendAllText(path, entry);
                 // Any log untouched for 14 days is deleted, including today's files only if
                 // something else set their time back.
+                // A log that cannot be deleted now (locked, read-only) is left for a later cleanup.
                 foreach (var old in Directory.EnumerateFiles(Folder, "errors-*.log"))
                     if (File.GetLastWriteTimeUtc(old) < DateTime.UtcNow.AddDays(-14))
-                        File.Delete(old);
+                        try { File.Delete(old); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
                 return path;
             }
         }

@@ -75,7 +75,7 @@ public sealed partial class DoctorViewModel : PageViewModel
     [ObservableProperty]
     private string _status = "Not run yet. The check is read-only and changes nothing on this PC.";
 
-    [ObservableProperty]
+    [ObservableProperty, NotifyCanExecuteChangedFor(nameof(ExportCommand))]
     private HealthAssessment? _assessment;
 
     [ObservableProperty]

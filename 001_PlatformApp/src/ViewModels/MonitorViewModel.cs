@@ -29,6 +29,7 @@ public sealed partial class MonitorViewModel : PageViewModel
     private readonly Dictionary<int, ProcessRow> _rows = [];
     private ProtectionRules _rules;
     private TaskController _tasks;
+    private readonly Task _rulesRead;
     private CancellationTokenSource? _loop;
 
     public int[] Intervals { get; } = [1, 2, 5];
@@ -91,7 +92,7 @@ public sealed partial class MonitorViewModel : PageViewModel
 
         // Security products' install paths are read off the UI thread and the rules replaced
         // once they are known.
-        _ = Task.Run(() =>
+        _rulesRead = Task.Run(() =>
         {
             var protectedPaths = SecurityProducts.Paths();
             _rules = new ProtectionRules(Environment.GetFolderPath(Environment.SpecialFolder.Windows), protectedPaths);
@@ -326,6 +327,8 @@ public sealed partial class MonitorViewModel : PageViewModel
     private async Task LoadDetailsAsync(ProcessRow row)
     {
         var pid = row.Pid;
+        // Decisions wait for the rules that know the security products' paths.
+        await _rulesRead;
         var (identity, details) = await Task.Run(() => (_tasks.Identify(pid), TaskController.Details(pid)));
         // The user may have picked another row while the lookup ran; details for a row that is no
         // longer selected are discarded so they never show under the wrong process.

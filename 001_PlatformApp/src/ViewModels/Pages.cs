@@ -134,8 +134,9 @@ public sealed partial class MainViewModel : ObservableObject
         if (oldValue is not null)
             await oldValue.Page.OnNavigatedFromAsync();
 
-        // A cleared selection leaves the current page showing, because nothing has replaced it.
-        if (newValue is null)
+        // A cleared selection leaves the current page showing, because nothing has replaced it; an
+        // entry that a later choice replaced while the old page was leaving is not shown.
+        if (newValue is null || newValue != Selected)
             return;
 
         // The content area changes before the new page has loaded, so the page appears at once and

@@ -48,7 +48,7 @@ public sealed partial class ProgramRow : ObservableObject
     /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(Flags), nameof(SizeText), nameof(LastUsedText),
-        nameof(IsBroken), nameof(BrokenReason), nameof(SizeHint), nameof(LastUsedHint))]
+        nameof(IsBroken), nameof(BrokenReason), nameof(SizeHint), nameof(LastUsedHint), nameof(TypeLabel))]
     private ProgramFacts _facts;
 
     /// <summary>The facts' warnings as one line, for the 'Flags' column.</summary>

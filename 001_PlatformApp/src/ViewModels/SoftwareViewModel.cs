@@ -74,6 +74,9 @@ public sealed partial class SoftwareViewModel : PageViewModel
             // The Start-menu read starts first and runs alongside the desktop and Store scans; it
             // is awaited only when the results are combined.
             var shortcutsTask = _discovery.ReadStartMenuAsync(CancellationToken.None);
+            // The desktop-only list has no Store or shortcut-only apps, so their selection is put
+            // back from this key once the combined list is shown.
+            var selectedKey = Selected?.Key;
             var desktopTask = await _discovery.DiscoverDesktopAsync(IncludeSystemComponents, CancellationToken.None);
             // Desktop results are shown before the slower Store scan finishes, so the grid fills
             // early and the status can report a partial count.
@@ -86,6 +89,7 @@ public sealed partial class SoftwareViewModel : PageViewModel
                 : Empty();
             var combined = ApplicationDiscoveryService.Combine(desktopTask, storeTask, await shortcutsTask);
             Show(combined);
+            if (Selected is null && selectedKey is not null) Selected = _all.FirstOrDefault(a => a.Key == selectedKey);
             // Only the combined result is shared, so other pages never see the partial
             // desktop-only list.
             _state.LastSoftware = combined;
@@ -119,8 +123,8 @@ public sealed partial class SoftwareViewModel : PageViewModel
     /// Both toggles trigger a full rescan; a change made during a scan is dropped, because the
     /// command cannot run while loading.
     /// </summary>
-    partial void OnIncludeSystemComponentsChanged(bool value) => _ = RefreshAsync();
-    partial void OnIncludeStoreChanged(bool value) => _ = RefreshAsync();
+    partial void OnIncludeSystemComponentsChanged(bool value) { if (CanRefresh()) _ = RefreshAsync(); }
+    partial void OnIncludeStoreChanged(bool value) { if (CanRefresh()) _ = RefreshAsync(); }
 
     private bool Matches(InstalledApp a) =>
         string.IsNullOrWhiteSpace(Filter)

@@ -76,7 +76,9 @@ public sealed partial class UninstallerViewModel : PageViewModel
     [ObservableProperty]
     private ProgramRow? _selected;
 
+    // InstalledCount follows _all.Count, which the measure command needs to be above zero.
     [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(MeasureSizesCommand))]
     private int _installedCount;
 
     [ObservableProperty]
@@ -247,6 +249,8 @@ public sealed partial class UninstallerViewModel : PageViewModel
         // exists.
         if (_pendingSelectKey != null) SelectByKey(_pendingSelectKey);
         UpdateCounts();
+        // Ticks of programs that are gone leave with their rows.
+        UpdateChecked();
     }
 
     private void UpdateCounts()
@@ -976,6 +980,8 @@ public sealed partial class UninstallerViewModel : PageViewModel
     {
         IsCapturing = true;
         TraceStatus = "Taking the second snapshot and comparing (read-only)…";
+        // Kept here, because a cancel while this stop captures clears the field.
+        var before = _traceBefore!;
         try
         {
             var after = await TraceCollector.CaptureAsync("after");
@@ -990,7 +996,7 @@ public sealed partial class UninstallerViewModel : PageViewModel
                 : string.IsNullOrWhiteSpace(TraceName) ? "Unnamed install" : TraceName.Trim();
             var windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
             var snapshot = await Task.Run(() => TraceCollector.AddFiles(
-                InstallTrace.Build(_traceBefore!, after, appKey, name, windows)));
+                InstallTrace.Build(before, after, appKey, name, windows)));
             _store.SaveSnapshot(snapshot);
             _history.Audit("User", "InstallTraceStopped", new { name, Items = snapshot.Items.Count });
             IsTracing = false;

@@ -212,6 +212,17 @@ public class ShellTests
         for (int i = 0; i < 100 && log.Count < 3; i++) await Task.Delay(10);
         Assert.Equal(["A to", "A from", "B to"], log);
         Assert.Same(b, main.Current);
+
+        // A, then C, chosen while B is still leaving: C is shown, and A does not replace it once B has left.
+        var c = new RecordingPage("C", log);
+        main.Items.Add(new NavItem("C", "", c, available: true));
+        main.Selected = main.Items[^3];
+        main.Selected = main.Items[^1];
+        Assert.Same(c, main.Current);
+        b.Leave.SetResult();
+        for (int i = 0; i < 20 && log.Count < 7; i++) await Task.Delay(10);
+        Assert.Equal(["A to", "A from", "B to", "B from", "A from", "C to"], log);
+        Assert.Same(c, main.Current);
     }
 }
 
@@ -230,7 +241,10 @@ public class PageTests
         var history = host.Get<HistoryStore>();
         history.EndScan(history.BeginScan("Health", false, "1.0", "26100"), "Failed");
 
+        var exportChecked = false;
+        doctor.ExportCommand.CanExecuteChanged += (_, _) => exportChecked = true;
         Assert.True(doctor.TryLoadLatestFromHistory());
+        Assert.True(exportChecked); // the export button is enabled for the loaded check
         Assert.Equal(a.Overall, doctor.Assessment!.Overall);
         Assert.Equal(["S-CRIT", "D-HIGH", "D-MED", "S-LOW"], doctor.Findings.Select(f => f.Finding.RuleId));
         // Checks that could not run or failed are listed apart; passes are not.
@@ -279,6 +293,19 @@ public class PageTests
 
         Assert.True(doctor.IsRunning);
         Assert.Equal(before, doctor.Status);
+    }
+
+    [Fact]
+    public void Software_drops_a_toggle_change_while_a_scan_runs()
+    {
+        using var host = new AppHost();
+        var software = host.Get<SoftwareViewModel>();
+        software.IsLoading = true; // a scan is running
+
+        software.IncludeStore = false;
+
+        Assert.Equal("", software.Status);
+        Assert.True(software.IsLoading);
     }
 
     [Fact]
