@@ -19,13 +19,14 @@ public sealed class CrashInvestigator
         // or very large days value flows straight into the query text.
         var since = (long)TimeSpan.FromDays(days).TotalMilliseconds;
         var query = new EventLogQuery("Application", PathType.LogName,
-            $"*[System[Provider[@Name='Application Error'] and EventID=1000 and TimeCreated[timediff(@SystemTime) <= {since}]]]");
+            $"*[System[Provider[@Name='Application Error'] and EventID=1000 and TimeCreated[timediff(@SystemTime) <= {since}]]]")
+            { ReverseDirection = true };
         var records = new List<CrashRecord>();
         using (var reader = new EventLogReader(query))
             for (var total = 0; total < 5000; total++)
             {
-                // Reading stops at 5000 events, so older crashes beyond that count are left out of
-                // the groups.
+                // Events are read newest first and reading stops at 5000, so older crashes beyond
+                // that count are left out of the groups.
                 ct.ThrowIfCancellationRequested();
                 using var entry = reader.ReadEvent();
                 if (entry is null) break;

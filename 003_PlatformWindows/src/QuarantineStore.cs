@@ -63,7 +63,11 @@ public sealed class QuarantineStore
             Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
         // The profiles root is yielded as well, so a folder that contains every user's profile
         // also counts as protected.
-        if (root != null) { yield return root; }
+        if (root != null)
+        {
+            yield return root;
+            foreach (var account in Directory.EnumerateDirectories(root)) { yield return account; }
+        }
     }
 
     static bool IsSameOrAncestor(string candidate, string other) =>

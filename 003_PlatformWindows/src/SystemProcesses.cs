@@ -51,6 +51,19 @@ public static class SystemProcesses
     private static extern uint NtQuerySystemInformation(int infoClass, byte[] buffer, int length, out int returned);
 
     /// <summary>
+    /// The call on a buffer pinned here, with the address it ran at: the name pointers it writes are absolute to
+    /// that address, even when the array later moves.
+    /// </summary>
+    private static unsafe uint Query(byte[] buffer, out int returned, out long callBase)
+    {
+        fixed (byte* p = buffer)
+        {
+            callBase = (long)p;
+            return NtQuerySystemInformation(SystemProcessInformation, buffer, buffer.Length, out returned);
+        }
+    }
+
+    /// <summary>
     /// Reads every process into a fresh list. The buffer is grown as needed and handed back by reference, so later
     /// calls can reuse it.
     /// </summary>
@@ -63,8 +76,8 @@ public static class SystemProcesses
 
         uint status;
         int  returned;
-        while ((status = NtQuerySystemInformation(
-            SystemProcessInformation, buffer, buffer.Length, out returned)) == STATUS_INFO_LENGTH_MISMATCH)
+        long callBase;
+        while ((status = Query(buffer, out returned, out callBase)) == STATUS_INFO_LENGTH_MISMATCH)
         {
             // Doubling alone can still fall short when the table is huge, and the reported size
             // alone races processes started meanwhile; the 64 KB slack covers that gap.
@@ -80,7 +93,7 @@ public static class SystemProcesses
         var entries = new List<Entry>(1024);
         var span    = buffer.AsSpan(0, returned);
 
-        // Pinning keeps the buffer from moving so the name pointers stay comparable to its base.
+        // Pinning keeps the buffer from moving while the names are read from it.
         fixed (byte* @base = buffer)
         {
             var offset = 0;
@@ -101,10 +114,10 @@ public static class SystemProcesses
                 }
                 else
                 {
-                    // The name pointer is an absolute address into this same buffer, so
-                    // subtracting the pinned base gives its offset; the bounds check keeps a stale
-                    // pointer from reading outside the returned bytes.
-                    var rel = nameBuffer - (long)@base;
+                    // The name pointer is an absolute address into this same buffer as it lay
+                    // during the call, so subtracting that base gives its offset; the bounds check
+                    // keeps a stale pointer from reading outside the returned bytes.
+                    var rel = nameBuffer - callBase;
                     // Length is in bytes of UTF-16, so 20 bytes gives 10 chars.
                     name = rel >= 0 && rel + nameLength <= returned ? new string((char*)(@base + rel), 0, nameLength / 2) : "?";
 

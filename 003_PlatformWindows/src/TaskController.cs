@@ -212,12 +212,15 @@ namespace Platform.Windows
             {
                 // A failed TerminateProcess still counts as ended when the handle is already
                 // signalled, i.e. the process exited on its own in between.
-                if (NativeProcess.TerminateProcess(h, 1) ||
+                // The error is read before the wait below, which would overwrite it.
+                bool terminated = NativeProcess.TerminateProcess(h, 1);
+                int error = Marshal.GetLastWin32Error();
+                if (terminated ||
                     NativeProcess.WaitForSingleObject(h, 0) == NativeProcess.WaitObject0)
                 {
                     ended.Add(pid);
                 }
-                else failure ??= new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()).Message;
+                else failure ??= new System.ComponentModel.Win32Exception(error).Message;
             }
 
             // Waits up to 5 s per target in turn, stopping at the first one still running; a

@@ -74,7 +74,7 @@ public sealed class UpdateDiagnostics
                 // entries are ignored.
                 var code = (int)entry.ResultCode; // 4 = failed, 5 = aborted
                 if (code is 4 or 5)
-                    failures.Add(new UpdateHistoryItem(
+                    lock (failures) failures.Add(new UpdateHistoryItem(
                         new DateTimeOffset(DateTime.SpecifyKind((DateTime)entry.Date, DateTimeKind.Utc)),
                         (string)entry.Title,
                         code == 4 ? "Failed" : "Aborted",
@@ -109,7 +109,7 @@ public sealed class UpdateDiagnostics
 
         // The returned failure list covers the whole history read (up to 100 entries), not only
         // the last 30 days, sorted newest first. After a timeout it may still be filling on the
-        // worker thread.
-        return (checks, failures.OrderByDescending(f => f.At).ToList());
+        // worker thread, so it is copied under the same lock the worker adds under.
+        lock (failures) return (checks, failures.OrderByDescending(f => f.At).ToList());
     }
 }

@@ -28,6 +28,8 @@ public static class AppRegistryKeys
             (RegistryHive.LocalMachine, RegistryView.Registry32, @"HKLM\SOFTWARE\WOW6432Node"),
         })
         {
+            // A 32-bit OS has no WOW6432Node; both views open the same hive there.
+            if (view == RegistryView.Registry32 && !Environment.Is64BitOperatingSystem) continue;
             try
             {
                 using var baseKey = RegistryKey.OpenBaseKey(hive, view);

@@ -24,9 +24,9 @@ public static class KnownFolders
         {
             if (Cache.TryGetValue(id, out var cached)) return cached;
             string? path = null;
-            // 0x8000 is passed through as the flag value. A nonzero HRESULT caches null for that
+            // No flags: a lookup never creates the folder. A nonzero HRESULT caches null for that
             // GUID, so it is never queried again during the process.
-            if (SHGetKnownFolderPath(id, 0x8000u, IntPtr.Zero, out var buffer) == 0)
+            if (SHGetKnownFolderPath(id, 0u, IntPtr.Zero, out var buffer) == 0)
             {
                 path = Marshal.PtrToStringUni(buffer);
                 Marshal.FreeCoTaskMem(buffer);

@@ -128,12 +128,13 @@ public static class UpdateReader
         }, ct);
 
     /// <summary>
-    /// InstalledOn is tried in the current culture first, then the invariant one; a value neither
-    /// accepts yields no date rather than an error.
+    /// InstalledOn is written month first ("3/14/2024") whatever the system culture, so it is tried
+    /// in the invariant culture first, then the current one; a value neither accepts yields no date
+    /// rather than an error.
     /// </summary>
     static DateOnly? ParseWmiDate(string? s) =>
-        DateTime.TryParse(s, System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out DateTime d)
-        || DateTime.TryParse(s, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out d)
+        DateTime.TryParse(s, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime d)
+        || DateTime.TryParse(s, System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out d)
             ? DateOnly.FromDateTime(d) : null;
 }
 
@@ -202,10 +203,10 @@ public static class BrowserExtensionReader
                     string id = Path.GetFileName(extDir);
                     // "Temp" is a staging folder under Extensions, not an extension id.
                     if (id == "Temp") continue;
-                    // Version folders are compared as strings, so the highest one by ordinal order
-                    // is taken as newest.
+                    // Version folders ("1.10.2_0") are compared part by part as numbers (each
+                    // padded to ten digits), so the highest version is taken as newest.
                     string? newest = Directory.EnumerateDirectories(extDir)
-                        .OrderByDescending(d => d, StringComparer.OrdinalIgnoreCase).FirstOrDefault();
+                        .OrderByDescending(d => System.Text.RegularExpressions.Regex.Replace(Path.GetFileName(d).Split('_')[0], @"\d+", m => m.Value.PadLeft(10, '0')), StringComparer.OrdinalIgnoreCase).FirstOrDefault();
                     string? manifest = newest == null ? null : Path.Combine(newest, "manifest.json");
                     if (manifest == null || !File.Exists(manifest)) continue;
                     BrowserExtension? e = BrowserExtensionParser.Chromium(
@@ -313,7 +314,9 @@ public static class TraceCollector
         List<FootprintItem> items = [.. trace.Items];
         bool truncated = trace.Truncated;
         int count = 0;
-        // The folder list is copied first because items grows while files are added.
+        // The folder list is copied first because items grows while files are added. A traced
+        // folder inside another is walked as its own root only, so each file is listed once.
+        HashSet<string> roots = new(trace.Items.Where(i => i.Kind == FootprintKind.Folder).Select(i => i.Id), StringComparer.OrdinalIgnoreCase);
         foreach (string root in trace.Items.Where(i => i.Kind == FootprintKind.Folder).Select(i => i.Id).ToList())
         {
             Stack<string> st = new([root]);
@@ -330,7 +333,7 @@ public static class TraceCollector
                         // walk into loops or outside the traced folder.
                         if (e.Attributes.HasFlag(FileAttributes.ReparsePoint)) continue;
                         if (e is FileInfo f) { if (++count > 20_000) { truncated = true; break; } items.Add(new FootprintItem(FootprintKind.File, f.FullName, null, f.Length)); }
-                        else st.Push(e.FullName);
+                        else if (!roots.Contains(e.FullName)) st.Push(e.FullName);
                     }
                 }
                 catch (Exception ex) when (ex is UnauthorizedAccessException or IOException) { }

@@ -1,5 +1,6 @@
 using Microsoft.Win32;
 using Platform.Broker.Contracts;
+using Platform.Core.Software.Uninstaller;
 using Platform.Windows;
 using Platform.Windows.Uninstaller;
 
@@ -55,6 +56,27 @@ public sealed class WindowsTests : IDisposable
         Assert.True(Directory.Exists(elsewhere));
         Assert.False(Directory.Exists(app));
         Assert.Single(store.List());
+    }
+
+    [Fact]
+    public void Quarantine_protects_every_account_folder_under_the_profiles_root()
+    {
+        var profiles = Path.GetDirectoryName(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile))!;
+        var protectedFolders = QuarantineStore.ProtectedFolders().ToList();
+
+        Assert.All(Directory.GetDirectories(profiles), account => Assert.Contains(account, protectedFolders));
+    }
+
+    [Fact]
+    public void Trace_files_are_listed_once_when_a_folder_and_its_subfolder_are_both_traced()
+    {
+        var app = AppFolder("App");
+        var trace = new FootprintSnapshot("trace:x", "App", "trace", DateTimeOffset.UtcNow,
+            [new(FootprintKind.Folder, Path.Combine(_dir, "apps")), new(FootprintKind.Folder, app)], false);
+
+        var files = TraceCollector.AddFiles(trace).Items.Where(i => i.Kind == FootprintKind.File).ToList();
+
+        Assert.Equal(Path.Combine(app, "bin", "app.dll"), Assert.Single(files).Id);
     }
 
     [Fact]
