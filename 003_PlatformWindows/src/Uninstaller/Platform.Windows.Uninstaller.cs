@@ -206,7 +206,9 @@ public static class BrowserExtensionReader
                     // Version folders ("1.10.2_0") are compared part by part as numbers (each
                     // padded to ten digits), so the highest version is taken as newest.
                     string? newest = Directory.EnumerateDirectories(extDir)
-                        .OrderByDescending(d => System.Text.RegularExpressions.Regex.Replace(Path.GetFileName(d).Split('_')[0], @"\d+", m => m.Value.PadLeft(10, '0')), StringComparer.OrdinalIgnoreCase).FirstOrDefault();
+                        .OrderByDescending(d => System.Text.RegularExpressions.Regex.Replace(
+                            Path.GetFileName(d).Split('_')[0], @"\d+", m => m.Value.PadLeft(10, '0')), StringComparer.OrdinalIgnoreCase)
+                        .FirstOrDefault();
                     string? manifest = newest == null ? null : Path.Combine(newest, "manifest.json");
                     if (manifest == null || !File.Exists(manifest)) continue;
                     BrowserExtension? e = BrowserExtensionParser.Chromium(
@@ -316,8 +318,9 @@ public static class TraceCollector
         int count = 0;
         // The folder list is copied first because items grows while files are added. A traced
         // folder inside another is walked as its own root only, so each file is listed once.
-        HashSet<string> roots = new(trace.Items.Where(i => i.Kind == FootprintKind.Folder).Select(i => i.Id), StringComparer.OrdinalIgnoreCase);
-        foreach (string root in trace.Items.Where(i => i.Kind == FootprintKind.Folder).Select(i => i.Id).ToList())
+        List<string> folders = trace.Items.Where(i => i.Kind == FootprintKind.Folder).Select(i => i.Id).ToList();
+        HashSet<string> roots = new(folders, StringComparer.OrdinalIgnoreCase);
+        foreach (string root in folders)
         {
             Stack<string> st = new([root]);
             // Once the 20 000-file cap is hit, truncated stays true and every remaining root stops

@@ -8,7 +8,10 @@ namespace Platform.Core.RegistryTools;
 /// </summary>
 public static partial class RegistryPaths
 {
-    /// <summary>A root-anchored key such as <c>HKCU\Software\…</c> (backslash separators only; a name may hold any other character, such as <c>HKCR\*</c>).</summary>
+    /// <summary>
+    /// A root-anchored key such as <c>HKCU\Software\…</c> (backslash separators only); a name may hold
+    /// any other character, as in <c>HKCR\*</c>.
+    /// </summary>
     [GeneratedRegex(@"^(HKLM|HKCU|HKCR|HKU|HKCC|HKEY_LOCAL_MACHINE|HKEY_CURRENT_USER|"
                   + @"HKEY_CLASSES_ROOT|HKEY_USERS|HKEY_CURRENT_CONFIG)(\\[^\\\r\n]+)+$",
         RegexOptions.IgnoreCase)]

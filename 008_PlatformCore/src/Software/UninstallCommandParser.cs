@@ -52,7 +52,8 @@ public static partial class UninstallCommandParser
             // Prefer cutting at a path boundary before whitespace when one exists with an extension.
             int exe = s.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
             // A batch or cmd file before the first space is the program, even when a later argument ends in ".exe".
-            if (ws > 0 && (s[..ws].EndsWith(".bat", StringComparison.OrdinalIgnoreCase) || s[..ws].EndsWith(".cmd", StringComparison.OrdinalIgnoreCase)))
+            if (ws > 0 && (s[..ws].EndsWith(".bat", StringComparison.OrdinalIgnoreCase)
+                           || s[..ws].EndsWith(".cmd", StringComparison.OrdinalIgnoreCase)))
                 exe = -1;
             if (exe >= 0)
             {

@@ -1,3 +1,4 @@
+using Platform.Core.RegistryTools;
 using Platform.Core.Software.Uninstaller;
 
 namespace Platform.Tests.Core;
@@ -120,8 +121,8 @@ public class ParsingTests
     [Fact]
     public void Registry_key_paths_take_any_name_character_but_a_backslash()
     {
-        Assert.True(Platform.Core.RegistryTools.RegistryPaths.IsValidKey(@"HKCR\*\shellex"));
-        Assert.True(Platform.Core.RegistryTools.RegistryPaths.IsValidKey(@"HKCU\Software\Vendor/Tool\"));
-        Assert.False(Platform.Core.RegistryTools.RegistryPaths.IsValidKey(@"Software\Vendor"));
+        Assert.True(RegistryPaths.IsValidKey(@"HKCR\*\shellex"));
+        Assert.True(RegistryPaths.IsValidKey(@"HKCU\Software\Vendor/Tool\"));
+        Assert.False(RegistryPaths.IsValidKey(@"Software\Vendor"));
     }
 }
