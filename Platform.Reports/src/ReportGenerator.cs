@@ -59,7 +59,7 @@ public static class ReportGenerator
             <title>{E(d.Title)}</title>
             {Css}</head><body>
             <h1>{E(d.Title)}</h1>
-            <div class="meta">{E(d.ProductName)} {E(d.ProductVersion)} · generated {d.GeneratedAt:yyyy-MM-dd HH:mm zzz}{(d.System is { } s0 ? " · " + E(s0.MachineName) : "")}</div>
+            <div class="meta">{E(d.ProductName)} {E(d.ProductVersion)} · generated {d.GeneratedAt:yyyy-MM-dd HH:mm zzz}{(d.System is { } system ? " · " + E(system.MachineName) : "")}</div>
             """);
 
         foreach (var n in d.Notes) sb.Append($"<div class=\"note\">{E(n)}</div>");
