@@ -37,18 +37,18 @@ public static class LeftoverGatherer
 
             // What belongs to other programs is not the target's leftover. Every other program's install
             // folder claims its subtree, so the scanner can leave it out.
-            var others2 = others.Where(a => !a.Key.Equals(app.Key, StringComparison.OrdinalIgnoreCase))
-                                .SelectMany(OtherFolders).ToList();
+            var otherAppFolders = others.Where(a => !a.Key.Equals(app.Key, StringComparison.OrdinalIgnoreCase))
+                                        .SelectMany(OtherFolders).ToList();
 
             // Reparse points are filtered out of the child list, so junctions and symlinks are
             // never descended. That keeps the walk free of cycles and out of other volumes.
             var folders = LeftoverScanner.Find(app, roots, windows, Directory.Exists,
                 d => Directory.EnumerateDirectories(d).Where(x => (new DirectoryInfo(x).Attributes
-                    & FileAttributes.ReparsePoint) == 0), otherAppFolders: others2);
+                    & FileAttributes.ReparsePoint) == 0), otherAppFolders: otherAppFolders);
             ct.ThrowIfCancellationRequested();
 
             // Passes the unfiltered list of others. The rules get the target itself among them,
-            // unlike the folder scanner, which gets others2.
+            // unlike the folder scanner, which gets otherAppFolders.
             var keys = AppRegistryKeys.Find(app, others);
 
             // Services and scheduled tasks are read from the Moderate level up.
