@@ -103,7 +103,7 @@ public sealed class FootprintCollector
                     {
                         // Stops at the 20,000th file and returns true. Items already added are
                         // kept, so the snapshot lists a partial file set.
-                        if (++count > 20_000) return true;
+                        if (++count > FootprintSnapshot.MaxFiles) return true;
                         items.Add(new FootprintItem(FootprintKind.File, file.FullName, null, file.Length));
                     }
                     else pending.Push(entry.FullName);

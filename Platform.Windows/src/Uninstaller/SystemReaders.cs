@@ -335,7 +335,7 @@ public static class TraceCollector
                         // Reparse points are skipped so junctions and symlinks cannot lead the
                         // walk into loops or outside the traced folder.
                         if (e.Attributes.HasFlag(FileAttributes.ReparsePoint)) continue;
-                        if (e is FileInfo f) { if (++count > 20_000) { truncated = true; break; } items.Add(new FootprintItem(FootprintKind.File, f.FullName, null, f.Length)); }
+                        if (e is FileInfo f) { if (++count > FootprintSnapshot.MaxFiles) { truncated = true; break; } items.Add(new FootprintItem(FootprintKind.File, f.FullName, null, f.Length)); }
                         else if (!roots.Contains(e.FullName)) st.Push(e.FullName);
                     }
                 }
