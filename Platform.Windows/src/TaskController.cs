@@ -239,7 +239,7 @@ namespace Platform.Windows
         /// </summary>
         public static IReadOnlyList<int> ChildPids(int parent)
         {
-            var sets = new List<(int pid, int ppid)>();
+            var parentLinks = new List<(int pid, int ppid)>();
             try
             {
                 using var s = new ManagementObjectSearcher(
@@ -247,7 +247,7 @@ namespace Platform.Windows
                 foreach (ManagementObject o in s.Get())
                 {
                     using (o)
-                        sets.Add((Convert.ToInt32(o["ProcessId"]), Convert.ToInt32(o["ParentProcessId"])));
+                        parentLinks.Add((Convert.ToInt32(o["ProcessId"]), Convert.ToInt32(o["ParentProcessId"])));
                 }
             }
             catch (ManagementException) { return Array.Empty<int>(); }
@@ -260,7 +260,7 @@ namespace Platform.Windows
                 // The parent is excluded and already-found PIDs are skipped, so a cycle in the
                 // parent links cannot loop forever. Example: parent 10 with children 11 and 12,
                 // and 13 under 11, gives [11, 12, 13].
-                foreach (var (Pid, Ppid) in sets.Where(a => a.ppid == cur && a.pid != parent && !result.Contains(a.pid)))
+                foreach (var (Pid, Ppid) in parentLinks.Where(a => a.ppid == cur && a.pid != parent && !result.Contains(a.pid)))
                 {
                     result.Add(Pid);
                     queue.Enqueue(Pid);
