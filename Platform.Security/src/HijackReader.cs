@@ -45,11 +45,10 @@ public static class HijackReader
         var appInitEnabled = false;
         foreach (var view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
         {
-            // Despite its name, this variable holds the AppInit_DLLs string.
-            var clsid = Reg.Str(RegistryHive.LocalMachine, view, $@"{Nt}\Windows", "AppInit_DLLs");
-            if (clsid is { Length: > 0 })
+            var appInitDlls = Reg.Str(RegistryHive.LocalMachine, view, $@"{Nt}\Windows", "AppInit_DLLs");
+            if (appInitDlls is { Length: > 0 })
             {
-                appInitParts.Add(clsid);
+                appInitParts.Add(appInitDlls);
             }
             if (Reg.Int(RegistryHive.LocalMachine, view, $@"{Nt}\Windows", "LoadAppInit_DLLs") == 1)
             {

@@ -15,7 +15,7 @@ public static class NetworkHijackReader
     public static Collected<NetworkHijackSettings> Read()
     {
         List<ForcedExtension> forced = [];
-        List<PolicyOverride> onLimit = [];
+        List<PolicyOverride> overrides = [];
         foreach (var root in new[] { RegistryHive.LocalMachine, RegistryHive.CurrentUser })
         {
             // Chrome and Edge share the same policy layout, so one loop covers both in each hive.
@@ -34,7 +34,7 @@ public static class NetworkHijackReader
                     var changed = Reg.Str(root, view, policyKey, name);
                     if (changed is { Length: > 0 })
                     {
-                        onLimit.Add(new PolicyOverride(browser, name, changed));
+                        overrides.Add(new PolicyOverride(browser, name, changed));
                     }
                 }
             }
@@ -53,6 +53,6 @@ public static class NetworkHijackReader
             Reg.Int(RegistryHive.CurrentUser, RegistryView.Default, Inet, "ProxyEnable") == 1,
             Reg.Str(RegistryHive.CurrentUser, RegistryView.Default, Inet, "ProxyServer"),
             Reg.Str(RegistryHive.CurrentUser, RegistryView.Default, Inet, "AutoConfigURL"),
-            forced, onLimit, !string.IsNullOrWhiteSpace(domain)));
+            forced, overrides, !string.IsNullOrWhiteSpace(domain)));
     }
 }

@@ -22,13 +22,13 @@ public sealed record ThreatReport(DateTimeOffset At, IReadOnlyList<CheckResult> 
   {
     get
     {
-      var path = Checks.FirstOrDefault(c => c.CheckId == "THR-001");
+      var keyCheck = Checks.FirstOrDefault(c => c.CheckId == "THR-001");
       // This runs before the key-check test, so a serious finding gives AtRisk even when THR-001
       // is absent or could not run. Moving it below would hide real risk behind Unknown.
       if (Findings.Any(f => f.Severity >= Severity.High)) return ThreatVerdict.AtRisk;
       // A report with no THR-001 result at all counts the same as one whose check was blocked or
       // unavailable.
-      if (path is null || path.Outcome is CheckOutcome.NotRun or CheckOutcome.Failed) return ThreatVerdict.Unknown;
+      if (keyCheck is null || keyCheck.Outcome is CheckOutcome.NotRun or CheckOutcome.Failed) return ThreatVerdict.Unknown;
       // Only Low or Medium findings lead to Review. A finding of any other severity below High
       // still leaves the report Protected.
       if (!Findings.Any(f => f.Severity is Severity.Low or Severity.Medium)) return ThreatVerdict.Protected;
