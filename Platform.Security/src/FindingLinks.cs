@@ -55,7 +55,7 @@ public static class FindingLinks
     };
     // A candidate counts only when its full path appears in the evidence text, ignoring case;
     // paths of three characters or fewer never match.
-    return [.. candidates.Where(p => Mentions(text, p)).Select(p => p).Distinct(StringComparer.OrdinalIgnoreCase)];
+    return [.. candidates.Where(p => Mentions(text, p)).Distinct(StringComparer.OrdinalIgnoreCase)];
   }
 
   /// <summary>The autostart entries the evidence names, or nothing.</summary>

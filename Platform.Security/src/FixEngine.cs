@@ -304,10 +304,8 @@ public sealed class FixEngine
             }
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
-        var ordered = new List<UndoRecord>();
         // Ordered by the stored timestamp, not by file name.
-        ordered.AddRange(list.OrderByDescending(r => r.At));
-        return ordered;
+        return list.OrderByDescending(r => r.At).ToList();
     }
 
     /// <summary>Undoes one fix record by its id.</summary>
