@@ -174,9 +174,7 @@ public sealed class FixEngine
                 var rec = NewRecord(c, new Dictionary<string, string?> { ["file"] = file }, ManualQuarantineUndo);
                 Write(rec);
                 return new FixResult(true,
-                    "Microsoft Defender found a threat and dealt with it in its usual way. " +
-                    "Open Windows Security, Protection history, pick the item and choose Restore. " +
-                    "Argus cannot undo what Defender quarantined.", rec.Id);
+                    "Microsoft Defender found a threat and dealt with it in its usual way. " + ManualQuarantineUndo, rec.Id);
             default:
                 return new FixResult(false, scan.Detail);
         }
