@@ -174,9 +174,7 @@ public sealed class FixEngine
                 var rec = NewRecord(c, new Dictionary<string, string?> { ["file"] = file }, ManualQuarantineUndo);
                 Write(rec);
                 return new FixResult(true,
-                    "Microsoft Defender found a threat and dealt with it in its usual way. " +
-                    "Open Windows Security, Protection history, pick the item and choose Restore. " +
-                    "Argus cannot undo what Defender quarantined.", rec.Id);
+                    "Microsoft Defender found a threat and dealt with it in its usual way. " + ManualQuarantineUndo, rec.Id);
             default:
                 return new FixResult(false, scan.Detail);
         }
@@ -304,10 +302,8 @@ public sealed class FixEngine
             }
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
-        var ordered = new List<UndoRecord>();
         // Ordered by the stored timestamp, not by file name.
-        ordered.AddRange(list.OrderByDescending(r => r.At));
-        return ordered;
+        return list.OrderByDescending(r => r.At).ToList();
     }
 
     /// <summary>Undoes one fix record by its id.</summary>
