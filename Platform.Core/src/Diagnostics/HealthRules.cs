@@ -117,7 +117,7 @@ public static class HealthRules
         // 80 GiB free on a 1 TiB drive is about 7.8%, which is Medium. 20 GiB free on a 500 GiB
         // drive is 4%, which is High. 20 GiB free on a 64 GiB drive is about 31% and above 15 GiB,
         // so there is no finding.
-        var severity = v.FreeFraction < DataFreeLowFraction ? (Severity?)Severity.High
+        var severity = v.FreeFraction < SystemFreeHighFraction ? (Severity?)Severity.High
             : v.FreeFraction < SystemFreeMediumFraction || v.FreeBytes < SystemFreeMediumBytes ? Severity.Medium
             : null;
         if (severity is null) return Array.Empty<Finding>();

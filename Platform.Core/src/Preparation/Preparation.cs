@@ -78,7 +78,7 @@ public static class Readiness
                : b == 19045 ? new Criterion(id, "Windows version still receives updates", CriterionResult.Warn, "Windows 10 22H2: mainstream support ended in October 2025; only paid extended updates continue.")
                : new Criterion(id, "Windows version still receives updates", CriterionResult.Fail, $"Build {b} no longer receives security updates."),
             "os-64bit" => c is null ? NC(id, "64-bit Windows", "Not read.") : new Criterion(id, "64-bit Windows", c.Architecture is "X64" or "Arm64" ? CriterionResult.Pass : CriterionResult.Fail, c.Architecture),
-            "ram-8" => c is null ? NC(id, "At least 8 GB memory", "Not read.") : new Criterion(id, "At least 8 GB memory", c.TotalMemoryBytes >= 7.5 * 1024 * 1024 * 1024 ? CriterionResult.Pass : CriterionResult.Warn, Format.Bytes(c.TotalMemoryBytes)),
+            "ram-8" => c is null ? NC(id, "At least 8 GB memory", "Not read.") : new Criterion(id, "At least 8 GB memory", c.TotalMemoryBytes >= 7.5 * GB ? CriterionResult.Pass : CriterionResult.Warn, Format.Bytes(c.TotalMemoryBytes)),
             "ram-pressure" => c is null ? NC(id, "Memory not under pressure", "Not read.") : new Criterion(id, "Memory not under pressure", c.MemoryUsedFraction < 0.85 ? CriterionResult.Pass : CriterionResult.Warn, Format.Percent(c.MemoryUsedFraction) + " in use at check time (single sample)"),
             "uptime-30" => c is null ? NC(id, "Restarted within 30 days", "Not read.") : new Criterion(id, "Restarted within 30 days", c.Uptime.TotalDays <= 30 ? CriterionResult.Pass : CriterionResult.Warn, $"Up {(int)c.Uptime.TotalDays} days"),
             "updates-recent" => f.Updates?.LastSuccessfulUpdate is { } last
