@@ -29,7 +29,7 @@ public static class HealthScoring
             .ToList();
         var overall = Overall(areas);
 
-        System.Nullable<int> index = null;
+        int? index = null;
         int applicable = areas.Sum(a => a.ChecksApplicable);
         if (applicable > 0)
         {
