@@ -94,13 +94,13 @@ public sealed partial class StorageScanner
     {
         // Итеративная пост-обработка: сначала собираем узлы обходом со стеком, потом обходим в обратном порядке.
         var order = new List<FolderNode>();
-        var bfs = new Stack<FolderNode>();
-        bfs.Push(root);
-        while (bfs.Count > 0)
+        var stack = new Stack<FolderNode>();
+        stack.Push(root);
+        while (stack.Count > 0)
         {
-            var n = bfs.Pop();
+            var n = stack.Pop();
             order.Add(n);
-            foreach (var c in n.Children) bfs.Push(c);
+            foreach (var c in n.Children) stack.Push(c);
         }
 
         // Walking the pre-order list backwards visits every child before its parent, so each

@@ -118,7 +118,7 @@ public static class InstallTrace
     public static string Describe(FootprintSnapshot t)
     {
         var parts = new List<string>();
-        void n(FootprintKind k, string one, string many)
+        void AddCount(FootprintKind k, string one, string many)
         {
             var c = t.Count(k);
             if (c > 0)
@@ -127,12 +127,12 @@ public static class InstallTrace
             }
         }
         // This call order fixes the order of the parts in the line, folders first.
-        n(FootprintKind.Folder, "folder", "folders");
-        n(FootprintKind.File, "file", "files");
-        n(FootprintKind.RegistryKey, "registry key", "registry keys");
-        n(FootprintKind.Service, "service", "services");
-        n(FootprintKind.ScheduledTask, "scheduled task", "scheduled tasks");
-        n(FootprintKind.RunEntry, "startup entry", "startup entries");
+        AddCount(FootprintKind.Folder, "folder", "folders");
+        AddCount(FootprintKind.File, "file", "files");
+        AddCount(FootprintKind.RegistryKey, "registry key", "registry keys");
+        AddCount(FootprintKind.Service, "service", "services");
+        AddCount(FootprintKind.ScheduledTask, "scheduled task", "scheduled tasks");
+        AddCount(FootprintKind.RunEntry, "startup entry", "startup entries");
         return parts.Count == 0
             ? "nothing new recorded"
             : string.Join(", ", parts) + (t.Truncated ? " (capped)" : "");
