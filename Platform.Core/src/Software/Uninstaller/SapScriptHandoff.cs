@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 namespace Platform.Core.Software.Uninstaller;
 
 /// <summary>
-/// Writes the T-SQL a DBA can review and run by hand, instead of the app running it. Guideline 8: confirm before destructive work,
+/// Writes the T-SQL a DBA can review and run by hand, instead of the app running it. Confirm before destructive work,
 /// and no secret is needed to make this file because it is only a script. The file never executes.
 /// </summary>
 public static class SapScriptHandoff
