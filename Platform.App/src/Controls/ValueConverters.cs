@@ -99,7 +99,7 @@ public sealed class BytesToText : IValueConverter
 }
 
 /// <summary>SolidColorBrush freezing helper.</summary>
-public static class Brushes2
+public static class BrushFactory
 {
     /// <summary>
     /// A frozen brush is read-only and can be shared across threads and reused without change

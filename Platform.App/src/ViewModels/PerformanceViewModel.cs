@@ -198,7 +198,7 @@ public sealed partial class PerformanceViewModel : PageViewModel
             return;
         }
         Comparison.Clear();
-        foreach (var delta in Baselines2.Compare(BaselineA, BaselineB))
+        foreach (var delta in BaselineComparison.Compare(BaselineA, BaselineB))
         {
             Comparison.Add(delta);
         }
@@ -209,7 +209,7 @@ public sealed partial class PerformanceViewModel : PageViewModel
     private void OpenStartupSettings() => SafeLauncher.OpenUri("ms-settings:startupapps");
 }
 
-internal static class Baselines2
+internal static class BaselineComparison
 {
     /// <summary>
     /// Forwards to the Baselines type; this name avoids a clash with the view model's Baselines
