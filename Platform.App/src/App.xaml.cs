@@ -92,10 +92,10 @@ public partial class App : Application
         catch (Exception ex) { MessageBox.Show("The history database could not be opened: " + ex.Message, AppInfo.ProductName, MessageBoxButton.OK, MessageBoxImage.Error); Shutdown(1); return; }
         Mark("database ready");
 
-        var main_vm = _services.GetRequiredService<MainViewModel>();
+        var mainViewModel = _services.GetRequiredService<MainViewModel>();
         // The first page may be named on the command line after --page.
         var first = e.Args.SkipWhile(a => !a.Equals("--page", StringComparison.OrdinalIgnoreCase)).Skip(1).FirstOrDefault();
-        main_vm.Start(first);
+        mainViewModel.Start(first);
         Mark("first page requested");
 
         // Off the critical path.

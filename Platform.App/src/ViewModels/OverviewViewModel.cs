@@ -489,11 +489,11 @@ public sealed partial class OverviewViewModel : PageViewModel
         {
             // Sorted most severe first, so the card text leads with a critical finding when there
             // is one.
-            var f = threat.Findings.Where(f => f.Severity >= Severity.High)
+            var serious = threat.Findings.Where(f => f.Severity >= Severity.High)
                 .OrderByDescending(f => f.Severity).ToList();
-            Alerts.Add(new DashboardAlert(f.Any(f => f.Severity == Severity.Critical) ? "Critical" : "Warning",
-                $"Threat Check: {f.Count} warning sign{(f.Count == 1 ? "" : "s")} to check",
-                $"{f[0].Title}{(f.Count > 1 ? $" and {f.Count - 1} more" : "")}. Read-only check of Windows Security and common warning signs; nothing was removed.",
+            Alerts.Add(new DashboardAlert(serious.Any(f => f.Severity == Severity.Critical) ? "Critical" : "Warning",
+                $"Threat Check: {serious.Count} warning sign{(serious.Count == 1 ? "" : "s")} to check",
+                $"{serious[0].Title}{(serious.Count > 1 ? $" and {serious.Count - 1} more" : "")}. Read-only check of Windows Security and common warning signs; nothing was removed.",
                 "Open Threat Check", GoThreatsCommand));
         }
 

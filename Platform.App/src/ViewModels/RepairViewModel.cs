@@ -195,18 +195,18 @@ public sealed partial class RepairViewModel : PageViewModel
         try
         {
             Status = "Requesting a restore point…";
-            var rp = await _broker.SendAsync(new BrokerRequest(BrokerOperation.CreateRestorePoint, Description: "Before " + repairOp), _cts.Token);
+            var restorePoint = await _broker.SendAsync(new BrokerRequest(BrokerOperation.CreateRestorePoint, Description: "Before " + repairOp), _cts.Token);
             Status = "Running " + BrokerCatalog.All[repairOp].Title + ". This can take a long time; cancelling stops it safely.";
-            var rr = await _broker.SendAsync(new BrokerRequest(repairOp), _cts.Token);
-            var repairResult = Interpret(repairOp, rr);
+            var repairResponse = await _broker.SendAsync(new BrokerRequest(repairOp), _cts.Token);
+            var repairResult = Interpret(repairOp, repairResponse);
 
             // The repair's own output is not trusted as the final word: the same read-only check
             // runs again, and its result replaces c.Last, so the card and the repair button
             // reflect the state after repair.
             Status = "Verifying with a fresh check…";
-            var verifyR = await _broker.SendAsync(new BrokerRequest(c.Check, Volume: c.Volume), _cts.Token);
-            var verifyResult = Interpret(c.Check, verifyR);
-            Show(c, verifyResult, verifyR);
+            var verifyResponse = await _broker.SendAsync(new BrokerRequest(c.Check, Volume: c.Volume), _cts.Token);
+            var verifyResult = Interpret(c.Check, verifyResponse);
+            Show(c, verifyResult, verifyResponse);
 
             // Outcome compares three results (before, repair, verify); history records "Failed"
             // only for RepairOutcome.Failed, every other outcome counts as succeeded.
@@ -214,13 +214,13 @@ public sealed partial class RepairViewModel : PageViewModel
             var runId = _history.RecordOperation(
                 "Repair", BrokerCatalog.All[repairOp].Title,
                 outcome == RepairOutcome.Failed ? "Failed" : "Succeeded", outcome.ToString(),
-                rr.ExitCode, "WindowsRepair", new { before.State, before.Summary, restorePoint = rp.Ok ? "requested" : rp.Error }, new { verifyResult.State, verifyResult.Summary },
-                false, new { repairSummary = repairResult.Summary, repairExitCode = rr.ExitCode, verifyExitCode = verifyR.ExitCode });
+                repairResponse.ExitCode, "WindowsRepair", new { before.State, before.Summary, restorePoint = restorePoint.Ok ? "requested" : restorePoint.Error }, new { verifyResult.State, verifyResult.Summary },
+                false, new { repairSummary = repairResult.Summary, repairExitCode = repairResponse.ExitCode, verifyExitCode = verifyResponse.ExitCode });
             // The repair row is linked to the operation through runId, while plain checks save
             // with a null session id.
             _history.SaveRepairResult(runId, repairOp.ToString(), repairResult.State.ToString(),
-                repairResult.Summary, repairResult.EvidenceLine, Tail(rr.Output));
-            Status = "Outcome: " + outcome + ". " + verifyResult.Summary + (rp.Ok ? "" : " (Restore point: " + rp.Error + ")");
+                repairResult.Summary, repairResult.EvidenceLine, Tail(repairResponse.Output));
+            Status = "Outcome: " + outcome + ". " + verifyResult.Summary + (restorePoint.Ok ? "" : " (Restore point: " + restorePoint.Error + ")");
         }
         catch (OperationCanceledException e) { Status = await CancelledMessage(e); }
         catch (Exception e) { Status = "Repair could not run: " + e.Message; }

@@ -77,17 +77,17 @@ public sealed partial class SoftwareViewModel : PageViewModel
             // The desktop-only list has no Store or shortcut-only apps, so their selection is put
             // back from this key once the combined list is shown.
             var selectedKey = Selected?.Key;
-            var desktopTask = await _discovery.DiscoverDesktopAsync(IncludeSystemComponents, CancellationToken.None);
+            var desktop = await _discovery.DiscoverDesktopAsync(IncludeSystemComponents, CancellationToken.None);
             // Desktop results are shown before the slower Store scan finishes, so the grid fills
             // early and the status can report a partial count.
-            Show(desktopTask);
+            Show(desktop);
             Status = IncludeStore
                 ? $"{_all.Count} desktop applications found. Reading Store apps and Start-menu shortcuts…"
                 : $"{_all.Count} desktop applications found. Reading Start-menu shortcuts…";
-            var storeTask = IncludeStore
+            var store = IncludeStore
                 ? await _discovery.DiscoverStoreAsync(IncludeSystemComponents, CancellationToken.None)
                 : Empty();
-            var combined = ApplicationDiscoveryService.Combine(desktopTask, storeTask, await shortcutsTask);
+            var combined = ApplicationDiscoveryService.Combine(desktop, store, await shortcutsTask);
             Show(combined);
             if (Selected is null && selectedKey is not null) Selected = _all.FirstOrDefault(a => a.Key == selectedKey);
             // Only the combined result is shared, so other pages never see the partial

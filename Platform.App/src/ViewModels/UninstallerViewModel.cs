@@ -882,9 +882,9 @@ public sealed partial class UninstallerViewModel : PageViewModel
     private async Task LoadExtensionsAsync()
     {
         ExtensionsStatus = "Reading browser profile folders (read-only)…";
-        var ex = await BrowserExtensionReader.ReadAsync();
+        var extensions = await BrowserExtensionReader.ReadAsync();
         Extensions.Clear();
-        foreach (var e in ex) Extensions.Add(e);
+        foreach (var e in extensions) Extensions.Add(e);
         ExtensionsStatus = $"{Extensions.Count} extensions in Edge, Chrome and Firefox. " +
                            "To remove one, open the browser's own extensions page: this app never edits browser files.";
     }
@@ -1399,9 +1399,9 @@ public sealed partial class UninstallerViewModel : PageViewModel
                 {
                     // The key is exported before it is deleted; a failed export or delete leaves
                     // the item listed and records the reason.
-                    var (threeOk, message, exportFile) = await RegistryRemoval.ExportThenDeleteAsync(
+                    var (removed, message, exportFile) = await RegistryRemoval.ExportThenDeleteAsync(
                         c.Target, System.IO.Path.Combine(AppInfo.DataDirectory, "registry-exports"));
-                    if (!threeOk) { errors.Add(c.Target + ": " + message); continue; }
+                    if (!removed) { errors.Add(c.Target + ": " + message); continue; }
                     moved.Add(c.Target + " (exported to " + exportFile + ")");
                     _history.RecordOperation("RegistryKeyRemoved", c.Target, "Done",
                         message, null, "RegistryKeyDeleted",
