@@ -77,10 +77,9 @@ public sealed partial class HistoryViewModel : PageViewModel
 
     private bool CanOpen()
     {
-        var selected = Selected;
         // Only a finished Health scan has a saved summary that deserializes into a health
         // assessment, so every other kind or status leaves the command disabled.
-        return selected is { Kind: "Health", Status: "Completed" };
+        return Selected is { Kind: "Health", Status: "Completed" };
     }
 
     /// <summary>Rebuilds the selected Health scan's report from the summary JSON saved at scan time,
