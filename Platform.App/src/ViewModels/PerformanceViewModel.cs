@@ -34,9 +34,7 @@ public sealed partial class PerformanceViewModel : PageViewModel
 
     /// <summary>Persist-worthy changes stay off until a PC test proves them safe.</summary>
     public bool ChangesEnabled => ChangeFlags.ChangesEnabled;
-    public string ChangesOffReason =>
-        "Switched off in this build: changes to Windows stay disabled until they have been " +
-        "validated in a test virtual machine (set WIP_ENABLE_CHANGES=1 only on a test PC).";
+    public string ChangesOffReason => ChangeFlags.OffReason;
 
     public ObservableCollection<StartupRow> Startup { get; }
     public ObservableCollection<BootRecord> Boots { get; }

@@ -27,11 +27,7 @@ public sealed partial class QuarantineRow : ObservableObject
     /// so 29.9 days counts as 29.
     /// </summary>
     public int AgeDays => (int)Math.Max(0d, (DateTimeOffset.Now - _record.At).TotalDays);
-    /// <summary>
-    /// The threshold is written out here rather than using QuarantineRetentionDays, so a change to
-    /// the constant does not move it.
-    /// </summary>
-    public bool OldEnoughToRemove => this.AgeDays >= 30;
+    public bool OldEnoughToRemove => this.AgeDays >= QuarantineRetentionDays;
     public string AgeText
         => AgeDays == 0 ? "today" : $"{AgeDays} day(s) ago";
 }

@@ -25,7 +25,7 @@ public sealed partial class RepairViewModel : PageViewModel
     // Changes switched off by default until the whole UI path runs in a VM.
     public override string Title => "Windows Repair Centre";
     public bool ChangesEnabled => ChangeFlags.ChangesEnabled;
-    public string ChangesOffReason => "Switched off in this build: changes to Windows stay disabled until they have been validated in a test virtual machine (set WIP_ENABLE_CHANGES=1 only on a test PC).";
+    public string ChangesOffReason => ChangeFlags.OffReason;
     public bool HelperAvailable => BrokerClient.Available;
     public string HelperBlockedReason => BrokerClient.BlockedReason;
 

@@ -48,7 +48,7 @@ public sealed class SecurityPageViewModel : PageViewModel, ISecurityHost
 
     public bool ChangesEnabled => ChangeFlags.ChangesEnabled;
 
-    public string ChangesOffReason => "Switched off in this build: changes to Windows stay disabled until they have been validated in a test virtual machine (set WIP_ENABLE_CHANGES=1 only on a test PC).";
+    public string ChangesOffReason => ChangeFlags.OffReason;
 
     public string DataDirectory => AppInfo.DataDirectory;
 
